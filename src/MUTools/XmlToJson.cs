@@ -1,0 +1,19 @@
+using System.Xml;
+using Newtonsoft.Json;
+
+namespace MUTools
+{
+	public static class XmlToJson
+	{
+		public static string ToXml(string xmlStr)
+		{
+			XmlDocument xmlDoc = new XmlDocument();
+
+			xmlDoc.LoadXml(xmlStr);
+
+			string jsonText = JsonConvert.SerializeXmlNode(xmlDoc);
+
+			return jsonText;
+		}
+	}
+}
