@@ -201,7 +201,7 @@ public class ExChangeResultManager
         index = strOrder.IndexOf('-');
         strServerID = index >= 0 ? "-2" : strServerID;
 
-        string strHttpServer = GetPayUrl.PayfromDbUpdateServerUlr(int.Parse(strServerID));
+        string strHttpServer = ServerListManager.Instance.GetServerURL(int.Parse(strServerID));
         if (string.IsNullOrEmpty(strHttpServer))
         {
             return "charge server no exist";
@@ -222,7 +222,7 @@ public class ExChangeResultManager
         string strPostDataAll = strParam + "&sign=" + strMD5;
         LogManager.WriteLog(LogTypes.Pay, "充值服务器URL：" + strHttpServer + "?" + strPostDataAll);
 
-        string strRet = Util.doPostutf8(strHttpServer, strPostDataAll);
+        string strRet = Util.doPost(strHttpServer, strPostDataAll);
         return strRet;
     }
 

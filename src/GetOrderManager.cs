@@ -321,7 +321,7 @@ public class GetOrderManager
             string cRequest = cBasestring + "&signMethod=MD5";
             cRequest = cRequest + "&signature=" + MD5Hashing.HashString(cBasestring);
 
-            string result = Util.DoPostUtf8(objReadConfig.PayUrl, cRequest);
+            string result = Util.doPost(objReadConfig.PayUrl, cRequest);
 
             var rspTable = (Hashtable)MUJson.jsonDecode(result);
             if (rspTable == null)
@@ -375,7 +375,7 @@ public class GetOrderManager
             string cRequest = cBasestring + "signature=" + cSignature + "&signMethod=MD5";
             LogManager.WriteLog(LogTypes.Pay, "PayUrl:" + objReadConfig.PayUrl + "?" + cRequest);
             LogManager.WriteLog(LogTypes.Pay, "PayUrl:" + objReadConfig.PayUrl + "?" + cRequest);
-            string result = Util.DoPostUtf8(objReadConfig.PayUrl, cRequest);
+            string result = Util.doPost(objReadConfig.PayUrl, cRequest);
             LogManager.WriteLog(LogTypes.Pay, "获取Vivo订单号result:" + result);
 
             var rspTable = (Hashtable)MUJson.jsonDecode(result);

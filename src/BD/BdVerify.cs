@@ -1,4 +1,3 @@
-using HW.QuickGame.Share;
 using Server.Tools;
 using System;
 using System.Collections;

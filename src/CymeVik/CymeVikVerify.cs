@@ -4,8 +4,6 @@ using MUTools;
 using Config;
 using System.Web;
 using Server.Data;
-using Server.Cache;
-using Server.DBOpration;
 using Server.Tools;
 
 namespace CymeVik

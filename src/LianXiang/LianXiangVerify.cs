@@ -26,7 +26,7 @@ namespace LianXiang
                 sxml += "&realm=" + red.AppId;
 
                 string serverurl = red.ServerUrl + "?" + sxml;
-                string str = Util.GetLx(serverurl);
+                string str = Util.Get(serverurl);
 
                 if (string.IsNullOrEmpty(str))
                 { return null; }

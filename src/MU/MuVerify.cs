@@ -3,7 +3,6 @@ using Server.Tools;
 using System;
 using System.Web;
 using System.Configuration;
-using HW.QuickGame.Share;
 using System.Collections;
 using System.Security.Cryptography;
 using Config;

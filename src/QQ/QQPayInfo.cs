@@ -4,8 +4,6 @@ using System.Text;
 using MUTools;
 using Config;
 using System.Collections;
-using Server.Cache;
-using Server.DBOpration;
 using Server.Data;
 using Server.Tools;
 using MySql.Data.MySqlClient;

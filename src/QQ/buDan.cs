@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using Server.Tools;
+using Server.Data;
 
 namespace QQ
 {
