@@ -1,0 +1,85 @@
+using System.Text;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+public class ServerListTests
+{
+    public ServerListTests()
+    {
+        Site.Use("");
+        Site.Sql("delete from t_ptserver");
+        Site.Sql("delete from t_serverchongzhi");
+        Site.Sql("delete from t_devip");
+    }
+
+    static void Server(int id, int serverid, int status, string start = "2026-01-01 10:00:00")
+    {
+        Site.Sql("insert into t_ptserver (Id, ptid, serverid, starttime, status, urls, serverport) values (@id, '1', @sid, @st, @status, '127.0.0.1:7001|127.0.0.2:7001', 9000)",
+            new MySqlParameter("@id", id), new MySqlParameter("@sid", serverid), new MySqlParameter("@st", start), new MySqlParameter("@status", status));
+    }
+
+    static string List(string ip)
+    {
+        Site.Refresh();
+        return Encoding.UTF8.GetString(Site.Call(new ServerListHandler(), ip: ip));
+    }
+
+    [Fact]
+    public void OpenServersAreListedWithTheirStates()
+    {
+        Server(11, 1001, 3);
+        Server(12, 1002, 3);
+        Server(13, 1003, 2);
+        Server(14, 999, 3);
+        Server(15, 1005, 3, "2099-01-01 00:00:00");
+        Site.Sql("insert into t_serverchongzhi values (11, 1200, '1,150|2,400'), (12, 300, '1,50')");
+
+        string xml = List("127.0.0.1");
+
+        Assert.Contains("<Server ID=\"1002\" Name=\"奇迹2区\"", xml);
+        Assert.Contains("KaiFuZhuangTai=\"5\" Number=\"300\" ServerUrl=\"127.0.0.1:7001\" DuanKou=\"9000\"", xml);
+        Assert.Contains("KaiFuZhuangTai=\"4\" Number=\"1200\"", xml);
+        Assert.True(xml.IndexOf("ID=\"1002\"") < xml.IndexOf("ID=\"1001\""));
+        Assert.DoesNotContain("ID=\"1003\"", xml);
+        Assert.DoesNotContain("ID=\"999\"", xml);
+        Assert.DoesNotContain("ID=\"1005\"", xml);
+    }
+
+    [Fact]
+    public void WithoutAHotServerReadyServersOpenAndAreWrittenBack()
+    {
+        Server(21, 1001, 2);
+        Server(22, 1002, 2);
+
+        string xml = List("127.0.0.1");
+
+        Assert.Contains("ID=\"1001\" Name=\"奇迹1区\" KaiFuTime=\"", xml);
+        Assert.Matches("ID=\"1001\"[^>]*KaiFuZhuangTai=\"5\"", xml);
+        Assert.Matches("ID=\"1002\"[^>]*KaiFuZhuangTai=\"4\"", xml);
+        Assert.Equal("3", Site.Scalar("select status from t_ptserver where Id=21"));
+        Assert.Equal("3", Site.Scalar("select status from t_ptserver where Id=22"));
+    }
+
+    [Fact]
+    public void DevIpsGetTheDevListWithHiddenServers()
+    {
+        Server(31, 1001, 3);
+        Server(32, 998, 3);
+        Server(33, 1005, 3, "2099-01-01 00:00:00");
+        Site.Sql("insert into t_devip (ptid, devip) values ('1', '127.0.0.7,127.0.0.8')");
+
+        string dev = List("127.0.0.8");
+        Assert.Contains("Name=\"隐藏2区\"", dev);
+        Assert.Contains("ID=\"1005\"", dev);
+
+        string normal = List("127.0.0.1");
+        Assert.DoesNotContain("隐藏", normal);
+        Assert.DoesNotContain("ID=\"1005\"", normal);
+    }
+
+    [Fact]
+    public void AnEmptyDatabaseGivesTheDefaultList()
+    {
+        Assert.Equal(ServerListManager.strDefaultServerListInfo, List("127.0.0.1"));
+    }
+}
