@@ -1,8 +1,10 @@
-// Stand-in for the outside servers the site calls, all on one HttpListener at 127.0.0.1:
-// the game's charge server (/.../api/exchange.php). It reads the same settings as the site
-// (site/Web.config and settings/CHANNEL.config), checks the signatures it receives and computes each
-// answer from the request. Usage: StandIn ROOT_DIR [PORT]; credits are appended to ROOT_DIR/.run/credits.log.
-using System.Net;
+// Stand-in for the outside servers the site calls, all on one HttpListener at 127.0.0.1: each channel's
+// login check (/CHANNEL/login), Tencent's OpenAPI get_info (/v3/user/get_info) and the game's charge server
+// (/.../api/exchange.php). It reads the same settings as the site (site/Web.config and settings/CHANNEL.config),
+// checks the signatures it receives and computes each answer from the request: a login token "ok-<uid>" is
+// good for that uid (OPPO: with the token secret "ok-<uid>-secret"; KuGou: a session opened at
+// /kugou/session?uid=), anything else gets the channel's refusal.
+// Usage: StandIn ROOT_DIR [PORT]; credits are appended to ROOT_DIR/.run/credits.log.
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -16,39 +18,206 @@ static class StandIn
     {
         Root = args[0];
         string port = args.Length > 1 ? args[1] : "8800";
-        HttpListener listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        listener.Start();
+        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        builder.Logging.ClearProviders();
+        WebApplication app = builder.Build();
+        app.Run(async context =>
+        {
+            Request request = new Request(context.Request, await new StreamReader(context.Request.Body, Encoding.UTF8).ReadToEndAsync());
+            string answer;
+            try
+            {
+                answer = Route(request);
+            }
+            catch (Exception ex)
+            {
+                context.Response.StatusCode = 500;
+                answer = ex.Message;
+            }
+            await context.Response.WriteAsync(answer ?? "");
+        });
         Console.WriteLine("stand-in listening on http://127.0.0.1:" + port + "/");
-        while (true)
-        {
-            HttpListenerContext context = listener.GetContext();
-            ThreadPool.QueueUserWorkItem(_ => Serve(context));
-        }
-    }
-
-    static void Serve(HttpListenerContext context)
-    {
-        string answer;
-        try
-        {
-            Request request = new Request(context.Request);
-            answer = Route(request);
-        }
-        catch (Exception ex)
-        {
-            context.Response.StatusCode = 500;
-            answer = ex.Message;
-        }
-        byte[] bytes = Encoding.UTF8.GetBytes(answer ?? "");
-        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        context.Response.Close();
+        app.Run("http://127.0.0.1:" + port);
     }
 
     static string Route(Request r)
     {
         if (r.Path.EndsWith("/api/exchange.php")) return Exchange(r);
+        if (r.Path == "/v3/user/get_info") return QQUserInfo(r);
+        string[] parts = r.Path.Split('/');
+        Dictionary<string, string> s = Settings(parts[1].ToUpper());
+        switch (r.Path)
+        {
+            case "/anzhi/login": return AnZhi(r, s);
+            case "/bd/login": return Bd(r, s);
+            case "/cymevik/login": return CymeVik(r, s);
+            case "/ellelin/login":
+                return r["appkey"] == s["appKey"] && Uid(r["token"]) != null ? Json(new { code = 1, user = new { uid = Uid(r["token"]) } }) : Json(new { code = 0, msg = "token error" });
+            case "/elmevan/login": return ElmeVan(r, s);
+            case "/jl/login": return EltaRia(r, s);
+            case "/huawei/login":
+                return Uid(r["access_token"]) != null ? Json(new { userID = Uid(r["access_token"]), userValidStatus = 1 }) : Json(new { error = "invalid access_token" });
+            case "/itapk/login":
+                bool itapk = r["appid"] == s["GameId"] && r["sign"] == Md5("appid=" + r["appid"] + "&sessionid=" + r["sessionid"]) && Uid(r["sessionid"]) != null;
+                return Json(new { status = itapk ? "success" : "fail" });
+            case "/kugou/session": return KuGouSession(r);
+            case "/kugou/login": return KuGou(r, s);
+            case "/lianxiang/login":
+                return r["realm"] == s["AppId"] && Uid(r["lpsust"]) != null
+                    ? "<IdentityInfo><AccountID>" + Uid(r["lpsust"]) + "</AccountID><Username>" + Uid(r["lpsust"]) + "</Username></IdentityInfo>"
+                    : "<Error><Code>USS-0540</Code></Error>";
+            case "/oppo/login": return Oppo(r, s);
+            case "/synolio/login":
+                bool synolio = r["AppId"] == s["AppId"] && r["Sign"] == Md5(r["AppId"] + r["Act"] + r["Uin"] + r["SessionId"] + s["appKey"]) && Uid(r["SessionId"]) == r["Uin"];
+                return Json(new { ErrorCode = synolio ? "1" : "11", ErrorDesc = synolio ? "ok" : "session error" });
+            case "/vellavan/login":
+                return r["sign"] == Md5(r["openid"] + "|" + r["token"] + "|" + s["appKey"]) && Uid(r["token"]) == r["openid"] ? "success" : "fail";
+            case "/velnelor/login":
+                bool velnelor = r["sign"] == Md5(r["cp_id"] + r["game_id"] + r["server_id"] + r["ticket"] + s["appKey"]).ToUpper() && Uid(r["ticket"]) != null;
+                return velnelor ? Json(new { code = 1, data = new { user_id = Uid(r["ticket"]) } }) : Json(new { code = 0, msg = "ticket error" });
+            case "/vivo/login":
+            case "/vivonew/login":
+                return Uid(r["access_token"]) != null ? Json(new { retcode = 0, uid = Uid(r["access_token"]) }) : Json(new { retcode = 20002 });
+            case "/yingyonghui/login":
+                return r["app_key"] == s["appKey"] && r["app_id"] == s["AppId"] && Uid(r["ticket"]) != null
+                    ? Json(new { status = 0, data = Json(new { user_id = Uid(r["ticket"]) }) }) : Json(new { status = 1, message = "ticket error" });
+            case "/youku/login":
+                bool youku = r["sign"] == HmacMd5("appkey=" + r["appkey"] + "&sessionid=" + r["sessionid"], s["PublicKey"]) && Uid(r["sessionid"]) != null;
+                return youku ? Json(new { status = "success", uid = Uid(r["sessionid"]) }) : Json(new { status = "failed" });
+            case "/youyou/login":
+                string youyouSource = Uri.EscapeDataString("key=" + r["key"] + "&token=" + r["token"] + "&uid=" + r["uid"]).Replace("~", "%7E");
+                bool youyou = r["sign"] == Md5(youyouSource + "@" + s["SecretKey"]).ToUpper() && Uid(r["token"]) == r["uid"];
+                return Json(new { code = youyou ? 10000 : 10001 });
+            case "/dalravel/login":
+                bool dalravel = r["Sign"] == Md5(r["AppID"] + r["PUserID"] + r["Token"] + r["Times"] + s["appKey"]).ToUpper() && Uid(r["Token"]) == r["PUserID"];
+                return dalravel ? r["PUserID"] + "|" + r["Times"] : "-1";
+        }
         throw new InvalidOperationException("no route " + r.Path);
+    }
+
+    /// <summary>The uid a login token is good for, or null.</summary>
+    static string Uid(string token)
+    {
+        return token.StartsWith("ok-") ? token.Substring(3) : null;
+    }
+
+    static string Json(object value)
+    {
+        return System.Text.Json.JsonSerializer.Serialize(value);
+    }
+
+    static string Base64(string text)
+    {
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+    }
+
+    static string HmacMd5(string text, string key)
+    {
+        return Convert.ToHexString(HMACMD5.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+    }
+
+    static string HmacSha1(string text, string key)
+    {
+        return Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(text)));
+    }
+
+    /// <summary>key="value" pairs of an Authorization header after its scheme.</summary>
+    static Dictionary<string, string> Authorization(Request r)
+    {
+        Dictionary<string, string> pairs = new Dictionary<string, string>();
+        string header = r.Headers["Authorization"].ToString();
+        foreach (string pair in header.Substring(header.IndexOf(' ') + 1).Split(','))
+        {
+            string[] kv = pair.Split('=', 2);
+            if (kv.Length == 2) pairs[kv[0].Trim()] = kv[1].Trim('"');
+        }
+        return pairs;
+    }
+
+    static string AnZhi(Request r, Dictionary<string, string> s)
+    {
+        // The site posts the base64 sign without encoding it, so a '+' arrives as a space.
+        bool ok = r["appkey"] == s["appKey"] && r["sign"].Replace(' ', '+') == Base64(s["appKey"] + r["account"] + r["sid"] + s["SecretKey"])
+            && Uid(r["sid"]) == r["account"];
+        return ok ? Json(new { sc = "1", msg = Base64("{'uid':'" + Uid(r["sid"]) + "'}") }) : Json(new { sc = "0", msg = "sid error" });
+    }
+
+    static string Bd(Request r, Dictionary<string, string> s)
+    {
+        string uid = Uid(r["AccessToken"]);
+        if (r["AppID"] != s["AppId"] || r["Sign"] != Md5(r["AppID"] + r["AccessToken"] + s["appKey"]) || uid == null)
+            return Json(new { ResultCode = 11, Content = "", Sign = "" });
+        string content = Base64(Json(new { UID = uid }));
+        return Json(new { ResultCode = 1, Content = HttpUtility.UrlEncode(content), Sign = Md5(s["AppId"] + "1" + content + s["appKey"]) });
+    }
+
+    static string CymeVik(Request r, Dictionary<string, string> s)
+    {
+        string source = "gid=" + r["gid"] + "&session_key=" + r["session_key"] + "&user_id=" + r["user_id"];
+        if (r["gid"] != s["AppId"] || r["auth"] != Md5(source + "&" + s["SecretKey"]))
+            return Json(new { error = Json(new { code = 102, msg = "auth error" }) });
+        return Json(new { result = Uid(r["session_key"]) == r["user_id"] });
+    }
+
+    static string ElmeVan(Request r, Dictionary<string, string> s)
+    {
+        bool ok = r["pid"] == s["AppId"] && r["sign"] == Md5(r["gid"] + r["time"] + s["appKey"]) && Uid(r["token"]) != null;
+        return ok ? Json(new { state = 1, data = new { uid = Uid(r["token"]) }, msg = "" }) : Json(new { state = 0, msg = "token error" });
+    }
+
+    static string EltaRia(Request r, Dictionary<string, string> s)
+    {
+        Dictionary<string, string> mac = Authorization(r);
+        string normalized = mac.GetValueOrDefault("ts") + "\n" + mac.GetValueOrDefault("nonce") + "\nPOST\n/account/verify.do\nid.gionee.com\n443\n\n";
+        if (mac.GetValueOrDefault("id") != s["appKey"] || mac.GetValueOrDefault("mac") != HmacSha1(normalized, s["SecretKey"]))
+            return Json(new { r = 1010, err = "mac error" });
+        return Uid(r.Body) != null ? Json(new { r = 0, u = Uid(r.Body) }) : Json(new { r = 1011, err = "token error" });
+    }
+
+    static readonly Dictionary<string, string> KuGouSessions = new Dictionary<string, string>();
+
+    /// <summary>The channel SDK's login: opens a session for uid and answers its time.</summary>
+    static string KuGouSession(Request r)
+    {
+        string time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+        lock (KuGouSessions) KuGouSessions[time] = r["uid"];
+        return time;
+    }
+
+    static string KuGou(Request r, Dictionary<string, string> s)
+    {
+        bool ok;
+        lock (KuGouSessions)
+            ok = KuGouSessions.Any(session => Md5(s["ChannelId"] + "|" + s["AppId"] + "|" + session.Value + "|" + session.Key + "|" + s["appKey"]) == r["Token"]);
+        return Json(new { response = ok ? new { code = "0", message = "ok" } : new { code = "1", message = "not logged in" } });
+    }
+
+    static string Oppo(Request r, Dictionary<string, string> s)
+    {
+        Dictionary<string, string> o = Authorization(r);
+        string token = o.GetValueOrDefault("oauth_token") ?? "";
+        string parameters = "oauth_consumer_key=" + o.GetValueOrDefault("oauth_consumer_key") + "&oauth_nonce=" + o.GetValueOrDefault("oauth_nonce")
+            + "&oauth_signature_method=HMAC-SHA1&oauth_timestamp=" + o.GetValueOrDefault("oauth_timestamp") + "&oauth_token=" + token + "&oauth_version=1.0";
+        string source = "POST&" + Uri.EscapeDataString(s["ServerUrl"]) + "&" + Uri.EscapeDataString(parameters);
+        bool ok = o.GetValueOrDefault("oauth_consumer_key") == s["appKey"] && Uid(token) != null
+            && Uri.UnescapeDataString(o.GetValueOrDefault("oauth_signature") ?? "") == HmacSha1(source, s["SecretKey"] + "&" + token + "-secret");
+        return ok ? Json(new { BriefUser = new { id = Uid(token), nickName = Uid(token) } }) : Json(new { errorCode = "1002", errorMessage = "signature error" });
+    }
+
+    /// <summary>Tencent OpenAPI v3 user/get_info: signed with the app key; openkey "ok-<openid>" is logged in.</summary>
+    static string QQUserInfo(Request r)
+    {
+        Dictionary<string, string> s = Settings("QQ");
+        if (r["appid"] != s["GameId"] || r["sig"] != TencentSig("POST", r.Path, r.Params, s["appKey"] + "&"))
+            return Json(new { ret = 1801, msg = "sig error" });
+        return Uid(r["openkey"]) == r["openid"] ? Json(new { ret = 0, nickname = r["openid"] }) : Json(new { ret = 1002, msg = "not logged in" });
+    }
+
+    /// <summary>OpenAPI v3: base64 HMAC-SHA1 of METHOD&amp;path&amp;sorted k=v, each part percent-encoded.</summary>
+    public static string TencentSig(string method, string path, System.Collections.Specialized.NameValueCollection parameters, string key)
+    {
+        string query = string.Join("&", parameters.AllKeys.Where(k => k != "sig").OrderBy(k => k, StringComparer.Ordinal).Select(k => k + "=" + parameters[k]));
+        return HmacSha1(method + "&" + Uri.EscapeDataString(path) + "&" + Uri.EscapeDataString(query), key);
     }
 
     /// <summary>The settings a channel's site runs with: Web.config, then settings/CHANNEL.config over it.</summary>
@@ -91,16 +260,16 @@ class Request
     public string Path;
     public string Body;
     public System.Collections.Specialized.NameValueCollection Params;
-    public System.Collections.Specialized.NameValueCollection Headers;
+    public IHeaderDictionary Headers;
 
-    public Request(HttpListenerRequest request)
+    public Request(HttpRequest request, string body)
     {
-        Path = request.Url.AbsolutePath;
+        Path = request.Path;
         Headers = request.Headers;
-        using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8)) Body = reader.ReadToEnd();
-        Params = HttpUtility.ParseQueryString(request.Url.Query);
+        Body = body;
+        Params = HttpUtility.ParseQueryString(request.QueryString.Value ?? "");
         if (request.ContentType == null || request.ContentType.StartsWith("application/x-www-form-urlencoded"))
-            Params.Add(HttpUtility.ParseQueryString(Body));
+            Params.Add(HttpUtility.ParseQueryString(body));
     }
 
     public string this[string key] { get { return Params[key] ?? ""; } }
