@@ -35,7 +35,7 @@ namespace Vivo
                 if (!VerifyRasData(reqData, key))
                 {
                     LogManager.WriteLog(LogTypes.Pay, "充值验证失败");
-                    ExChangeResultManager.SaveResultChargeServerToDB(reqData["storeOrder"], reqData["vivoOrder"],
+                    ExChangeResultManager.SaveResultChargeServerToDB(reqData["cpOrderNumber"], reqData["orderNumber"],
                                                                      "signature fail",
                                                                      MUTools.FenZhuanYuan.Yuan(reqData["orderAmount"]));
                     return "403";

@@ -44,6 +44,7 @@ static class StandIn
     {
         if (r.Path.EndsWith("/api/exchange.php")) return Exchange(r);
         if (r.Path == "/v3/user/get_info") return QQUserInfo(r);
+        if (r.Path.StartsWith("/mpay/")) return QQPay(r);
         string[] parts = r.Path.Split('/');
         Dictionary<string, string> s = Settings(parts[1].ToUpper());
         switch (r.Path)
@@ -211,6 +212,19 @@ static class StandIn
         if (r["appid"] != s["GameId"] || r["sig"] != TencentSig("POST", r.Path, r.Params, s["appKey"] + "&"))
             return Json(new { ret = 1801, msg = "sig error" });
         return Uid(r["openkey"]) == r["openid"] ? Json(new { ret = 0, nickname = r["openid"] }) : Json(new { ret = 1002, msg = "not logged in" });
+    }
+
+    /// <summary>
+    /// Tencent's game-coin billing (mpay get_balance_m and pay_m), signed with the secret key: as a billing
+    /// stand-in every balance is 0, so nothing can be paid.
+    /// </summary>
+    static string QQPay(Request r)
+    {
+        Dictionary<string, string> s = Settings("QQ");
+        if (r["appid"] != s["GameId"] || r["sig"] != TencentSig("GET", r.Path, r.Params, s["SecretKey"] + "&"))
+            return Json(new { Ret = 1018, msg = "sig error" });
+        if (r.Path == "/mpay/get_balance_m") return Json(new { Ret = 0, balance = 0, gen_balance = 0 });
+        return Json(new { Ret = 1004, msg = "balance not enough" });
     }
 
     /// <summary>OpenAPI v3: base64 HMAC-SHA1 of METHOD&amp;path&amp;sorted k=v, each part percent-encoded.</summary>

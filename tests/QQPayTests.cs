@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using System.Threading;
+using MySql.Data.MySqlClient;
+using Server.Tools;
+using Xunit;
+
+public class QQPayTests
+{
+    public QQPayTests()
+    {
+        Site.Use("QQ");
+        Site.ChargeServer(1001);
+    }
+
+    /// <summary>The game client's QQ notice: the payment's data, signed with the key QQPayInfo checks.</summary>
+    static Dictionary<string, string> Notice(string openid, string key = "SIGN_KEY_PLACEHOLDER")
+    {
+        string data = "{\"openid\":\"" + openid + "\",\"openkey\":\"ok-" + openid + "\",\"pay_token\":\"pt\",\"appid\":\"" + Site.Setting("GameId")
+            + "\",\"pf\":\"android\",\"pfKey\":\"pfk\",\"zoneId\":1001,\"accounttype\":\"common\",\"sessionId\":\"openid\",\"sessionType\":\"kp_actoken\"}";
+        return new Dictionary<string, string> { { "data", data }, { "sig", MD5Hashing.HashString(data + key) } };
+    }
+
+    static string Record(string openid)
+    {
+        return Site.Scalar("select concat(id, '|', err) from test.t_yyb where cSource like @s order by id desc limit 1", new MySqlParameter("@s", "%\"" + openid + "\"%"));
+    }
+
+    static string Paid(string openid)
+    {
+        return Site.Scalar("select order_no from t_plat_chongzhi where userid=@u and state='TRADE_SUCCESS'", new MySqlParameter("@u", "QQ" + openid));
+    }
+
+    [Fact]
+    public void AnUnpaidNoticeIsRecordedAndItsMakeUpFindsNoBalance()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        Assert.Equal("OK", PayTests.Post(Notice(openid)));
+
+        string[] record = Record(openid).Split('|');
+        Assert.Equal("amount=0", record[1]);
+        Assert.Null(Paid(openid));
+        Assert.Equal("amount<10", Site.Text(new BuDanHandler(), "id=" + record[0]));
+    }
+
+    [Fact]
+    public void ABadlySignedNoticeIsRecorded()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        Assert.Equal("OK", PayTests.Post(Notice(openid, "another key")));
+        Assert.EndsWith("|sig err", Record(openid));
+    }
+
+    [Fact]
+    public void APaidBalanceIsTakenAndCredited()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        using (new Billing(60))
+        {
+            Assert.Equal("OK", PayTests.Post(Notice(openid)));
+        }
+        string order = Paid(openid);
+        Assert.StartsWith(order + " QQ" + openid + " 1001 6 B-", Assert.Single(Site.Credits(order)));
+    }
+
+    [Fact]
+    public void TheMakeUpCreditsABalanceFoundLater()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        PayTests.Post(Notice(openid));
+        using (new Billing(60))
+        {
+            Assert.Equal("OK", Site.Text(new BuDanHandler(), "id=" + Record(openid).Split('|')[0]));
+        }
+        Assert.Single(Site.Credits(Paid(openid)));
+    }
+
+    /// <summary>A billing service on 127.0.0.1:8801 where the player has a paid balance (the stand-in's is 0).</summary>
+    class Billing : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+
+        public Billing(int balance)
+        {
+            listener.Prefixes.Add("http://127.0.0.1:8801/");
+            listener.Start();
+            Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
+            Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        string answer = context.Request.Url.AbsolutePath.EndsWith("get_balance_m")
+                            ? "{\"Ret\":0,\"balance\":" + balance + "}"
+                            : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
+                        byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
