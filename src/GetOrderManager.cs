@@ -257,7 +257,7 @@ public class GetOrderManager
             string key = objReadConfig.AppKey;
             string baseSign = key + strPrice + ".001" + strOrderId + strSubject + submitTime + strPrice + ".00";
 
-            baseSign = RSAUtils.RsaWithPrivateKeySign(baseSign, "YOUR_RSA_PRIVATE_KEY");
+            baseSign = RSAUtils.RsaWithPrivateKeySign(baseSign, new Config.ReadPayConfig().PrivateKey);
 
             Dictionary<String, String> data = new Dictionary<String, String>();
             data["api_key"] = objReadConfig.AppKey;
@@ -357,8 +357,8 @@ public class GetOrderManager
             //须编码为UTF-8格式
             string orderTime = DateTime.Now.ToString("yyyyMMddHHmmss");
             string strPrice = getOrderData.strMoney; 
-            strPrice = Convert.ToString(Convert.ToInt32(strPrice)*100);  //vivo单位为分
             string title = (int.Parse(strPrice) * 10) + "钻石";
+            strPrice = Convert.ToString(Convert.ToInt32(strPrice)*100);  //vivo单位为分
             string cBasestring = "appId="+ objReadConfig.AppId 
                 + "&cpId=" + objReadConfig.ChannelId
                 + "&cpOrderNumber=" + cOrderId

@@ -1,11 +1,6 @@
 using System;
 using System.Text;
 using MUTools;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Server.Tools;
 using Xunit;
 
@@ -52,11 +47,8 @@ public class HelperTests
     [Fact]
     public void RsaSignaturesVerifyOnlyForTheirText()
     {
-        RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
-        generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-        AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
-        string privateKey = Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded());
-        string publicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
+        string[] keys = Site.RsaKeys();
+        string privateKey = keys[0], publicKey = keys[1];
 
         string sign = RSAUtils.RsaWithPrivateKeySign("amount=6&order=MU1", privateKey);
 

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Text;
-using System.Threading;
 using MySql.Data.MySqlClient;
 using Server.Tools;
 using Xunit;
@@ -57,7 +54,7 @@ public class QQPayTests
     public void APaidBalanceIsTakenAndCredited()
     {
         string openid = "q" + DateTime.Now.Ticks;
-        using (new Billing(60))
+        using (Billing(60))
         {
             Assert.Equal("OK", PayTests.Post(Notice(openid)));
         }
@@ -70,48 +67,20 @@ public class QQPayTests
     {
         string openid = "q" + DateTime.Now.Ticks;
         PayTests.Post(Notice(openid));
-        using (new Billing(60))
+        using (Billing(60))
         {
             Assert.Equal("OK", Site.Text(new BuDanHandler(), "id=" + Record(openid).Split('|')[0]));
         }
         Assert.Single(Site.Credits(Paid(openid)));
     }
 
-    /// <summary>A billing service on 127.0.0.1:8801 where the player has a paid balance (the stand-in's is 0).</summary>
-    class Billing : IDisposable
+    /// <summary>A billing service where the player has a paid balance (the stand-in's is 0).</summary>
+    static Site.Listener Billing(int balance)
     {
-        readonly HttpListener listener = new HttpListener();
-
-        public Billing(int balance)
-        {
-            listener.Prefixes.Add("http://127.0.0.1:8801/");
-            listener.Start();
-            Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
-            Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        string answer = context.Request.Url.AbsolutePath.EndsWith("get_balance_m")
-                            ? "{\"Ret\":0,\"balance\":" + balance + "}"
-                            : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
-                        byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                    }
-                }
-                catch (Exception)
-                {
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            listener.Close();
-        }
+        Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
+        Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
+        return new Site.Listener(path => path.EndsWith("get_balance_m")
+            ? "{\"Ret\":0,\"balance\":" + balance + "}"
+            : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}");
     }
 }

@@ -152,6 +152,54 @@ public static class Site
         typeof(ServerListManager).GetMethod("UpdateServerList", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });
     }
 
+    /// <summary>A new RSA key pair: base64 PKCS#8 private key and SubjectPublicKeyInfo public key.</summary>
+    public static string[] RsaKeys()
+    {
+        Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator generator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+        generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
+        Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
+        return new[]
+        {
+            Convert.ToBase64String(Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(pair.Private).GetEncoded()),
+            Convert.ToBase64String(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded())
+        };
+    }
+
+    /// <summary>A server of the test's own on 127.0.0.1:8801: answers each request by its path and keeps the request bodies.</summary>
+    public class Listener : IDisposable
+    {
+        readonly System.Net.HttpListener listener = new System.Net.HttpListener();
+        public readonly List<string> Bodies = new List<string>();
+
+        public Listener(Func<string, string> answer)
+        {
+            listener.Prefixes.Add("http://127.0.0.1:8801/");
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        System.Net.HttpListenerContext context = listener.GetContext();
+                        lock (Bodies) Bodies.Add(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                        byte[] bytes = Encoding.UTF8.GetBytes(answer(context.Request.Url.AbsolutePath));
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+
     class Worker : HttpWorkerRequest
     {
         readonly string query, ip, contentType;

@@ -34,5 +34,6 @@ namespace Config
     {
         public string PublicKey { get { return Read("PublicKey"); } }
         public string PayAppKey { get { return Read("PayAppKey"); } }
+        public string PrivateKey { get { return Read("PrivateKey"); } }
     }
 }

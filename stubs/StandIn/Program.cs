@@ -1,5 +1,5 @@
 // Stand-in for the outside servers the site calls, all on one HttpListener at 127.0.0.1: each channel's
-// login check (/CHANNEL/login), Tencent's OpenAPI get_info (/v3/user/get_info) and the game's charge server
+// login check (/CHANNEL/login), the order APIs of VIVO, VIVONEW and JL (/CHANNEL/order), Tencent's OpenAPI get_info (/v3/user/get_info) and the game's charge server
 // (/.../api/exchange.php). It reads the same settings as the site (site/Web.config and settings/CHANNEL.config),
 // checks the signatures it receives and computes each answer from the request: a login token "ok-<uid>" is
 // good for that uid (OPPO: with the token secret "ok-<uid>-secret"; KuGou: a session opened at
@@ -89,6 +89,9 @@ static class StandIn
                 string youyouSource = Uri.EscapeDataString("key=" + r["key"] + "&token=" + r["token"] + "&uid=" + r["uid"]).Replace("~", "%7E");
                 bool youyou = r["sign"] == Md5(youyouSource + "@" + s["SecretKey"]).ToUpper() && Uid(r["token"]) == r["uid"];
                 return Json(new { code = youyou ? 10000 : 10001 });
+            case "/vivo/order": return VivoOrder(r, s, Md5(s["SecretKey"]), "vivoSignature", "vivoOrder");
+            case "/vivonew/order": return VivoOrder(r, s, Md5(s["SecretKey"].ToLower()), "accessKey", "orderNumber");
+            case "/jl/order": return EltaRiaOrder(r, s);
             case "/dalravel/login":
                 bool dalravel = r["Sign"] == Md5(r["AppID"] + r["PUserID"] + r["Token"] + r["Times"] + s["appKey"]).ToUpper() && Uid(r["Token"]) == r["PUserID"];
                 return dalravel ? r["PUserID"] + "|" + r["Times"] : "-1";
@@ -203,6 +206,41 @@ static class StandIn
         bool ok = o.GetValueOrDefault("oauth_consumer_key") == s["appKey"] && Uid(token) != null
             && Uri.UnescapeDataString(o.GetValueOrDefault("oauth_signature") ?? "") == HmacSha1(source, s["SecretKey"] + "&" + token + "-secret");
         return ok ? Json(new { BriefUser = new { id = Uid(token), nickName = Uid(token) } }) : Json(new { errorCode = "1002", errorMessage = "signature error" });
+    }
+
+    static int orders;
+
+    /// <summary>A fresh order number of the channel.</summary>
+    static string NewOrder(string prefix)
+    {
+        return prefix + DateTime.Now.ToString("yyyyMMddHHmmss") + Interlocked.Increment(ref orders).ToString("D6");
+    }
+
+    /// <summary>
+    /// VIVO's and VIVONEW's order APIs: the request is signed with MD5 over its sorted non-empty parameters
+    /// (less signature and signMethod) and the MD5 of the secret key; the answer carries the order number
+    /// and a signature of it made the same way.
+    /// </summary>
+    static string VivoOrder(Request r, Dictionary<string, string> s, string keyMd5, string signName, string orderName)
+    {
+        string source = string.Join("&", r.Params.AllKeys.Where(k => k != null && k != "signature" && k != "signMethod" && r[k] != "")
+            .OrderBy(k => k, StringComparer.Ordinal).Select(k => k + "=" + r[k]));
+        if (r["appId"] != s["AppId"] || r["signature"] != Md5(source + "&" + keyMd5))
+            return Json(new Dictionary<string, object> { { "respCode", 400 }, { "respMsg", "signature error" } });
+        string order = NewOrder("V");
+        string sign = Md5("orderAmount=" + r["orderAmount"] + "&" + orderName + "=" + order + "&" + keyMd5);
+        return Json(new Dictionary<string, object> { { "respCode", 200 }, { signName, sign }, { orderName, order } });
+    }
+
+    /// <summary>JL's order API: JSON signed SHA1withRSA by the game's key (its public half is taken from the same setting).</summary>
+    static string EltaRiaOrder(Request r, Dictionary<string, string> s)
+    {
+        Dictionary<string, string> o = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(r.Body);
+        string signed = o["api_key"] + o["deal_price"] + o["deliver_type"] + o["out_order_no"] + o["subject"] + o["submit_time"] + o["total_fee"];
+        using RSA rsa = RSA.Create();
+        rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(s["PrivateKey"]), out _);
+        bool ok = o["api_key"] == s["appKey"] && rsa.VerifyData(Encoding.UTF8.GetBytes(signed), Convert.FromBase64String(o["sign"]), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+        return ok ? Json(new { status = "200010000", order_no = NewOrder("JL"), out_order_no = o["out_order_no"] }) : Json(new { status = "200010001", description = "sign error" });
     }
 
     /// <summary>Tencent OpenAPI v3 user/get_info: signed with the app key; openkey "ok-<openid>" is logged in.</summary>
