@@ -27,7 +27,7 @@ public class QQPayTests
 
     static string Paid(string openid)
     {
-        return Site.Scalar("select order_no from t_plat_chongzhi where userid=@u and state='TRADE_SUCCESS'", new MySqlParameter("@u", "QQ" + openid));
+        return Site.Scalar("select order_no from t_plat_chongzhi where userid=@u and state=@s", new MySqlParameter("@u", "QQ" + openid), new MySqlParameter("@s", "TRADE_SUCCESS"));
     }
 
     [Fact]

@@ -14,8 +14,19 @@ public class ServerListTests
 
     static void Server(int id, int serverid, int status, string start = "2026-01-01 10:00:00")
     {
-        Site.Sql("insert into t_ptserver (Id, ptid, serverid, starttime, status, urls, serverport) values (@id, '1', @sid, @st, @status, '127.0.0.1:7001|127.0.0.2:7001', 9000)",
-            new MySqlParameter("@id", id), new MySqlParameter("@sid", serverid), new MySqlParameter("@st", start), new MySqlParameter("@status", status));
+        Site.Sql("insert into t_ptserver (Id, ptid, serverid, starttime, status, urls, serverport) values (@id, @pt, @sid, @st, @status, @urls, @port)",
+            new MySqlParameter("@id", id), new MySqlParameter("@pt", Site.Setting("PlatformID")), new MySqlParameter("@sid", serverid), new MySqlParameter("@st", start),
+            new MySqlParameter("@status", status), new MySqlParameter("@urls", "127.0.0.1:7001|127.0.0.2:7001"), new MySqlParameter("@port", 9000));
+    }
+
+    static void Online(int id, int count, string maps)
+    {
+        Site.Sql("insert into t_serverchongzhi values (@id, @count, @maps)", new MySqlParameter("@id", id), new MySqlParameter("@count", count), new MySqlParameter("@maps", maps));
+    }
+
+    static string Status(int id)
+    {
+        return Site.Scalar("select status from t_ptserver where Id=@id", new MySqlParameter("@id", id));
     }
 
     static string List(string ip)
@@ -32,7 +43,8 @@ public class ServerListTests
         Server(13, 1003, 2);
         Server(14, 999, 3);
         Server(15, 1005, 3, "2099-01-01 00:00:00");
-        Site.Sql("insert into t_serverchongzhi values (11, 1200, '1,150|2,400'), (12, 300, '1,50')");
+        Online(11, 1200, "1,150|2,400");
+        Online(12, 300, "1,50");
 
         string xml = List("127.0.0.1");
 
@@ -56,8 +68,8 @@ public class ServerListTests
         Assert.Contains("ID=\"1001\" Name=\"奇迹1区\" KaiFuTime=\"", xml);
         Assert.Matches("ID=\"1001\"[^>]*KaiFuZhuangTai=\"5\"", xml);
         Assert.Matches("ID=\"1002\"[^>]*KaiFuZhuangTai=\"4\"", xml);
-        Assert.Equal("3", Site.Scalar("select status from t_ptserver where Id=21"));
-        Assert.Equal("3", Site.Scalar("select status from t_ptserver where Id=22"));
+        Assert.Equal("3", Status(21));
+        Assert.Equal("3", Status(22));
     }
 
     [Fact]
@@ -66,7 +78,7 @@ public class ServerListTests
         Server(31, 1001, 3);
         Server(32, 998, 3);
         Server(33, 1005, 3, "2099-01-01 00:00:00");
-        Site.Sql("insert into t_devip (ptid, devip) values ('1', '127.0.0.7,127.0.0.8')");
+        Site.Sql("insert into t_devip (ptid, devip) values (@pt, @ips)", new MySqlParameter("@pt", Site.Setting("PlatformID")), new MySqlParameter("@ips", "127.0.0.7,127.0.0.8"));
 
         string dev = List("127.0.0.8");
         Assert.Contains("Name=\"隐藏2区\"", dev);

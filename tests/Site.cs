@@ -140,8 +140,9 @@ public static class Site
     public static void ChargeServer(int server)
     {
         Sql("delete from t_ptserver where serverid=@s", new MySqlParameter("@s", server));
-        Sql("insert into t_ptserver (ptid, serverid, starttime, status, urls, serverport, Interface) values (@p, @s, now(), 3, '127.0.0.1:8800', 9000, @i)",
-            new MySqlParameter("@p", Setting("PlatformID")), new MySqlParameter("@s", server), new MySqlParameter("@i", "game" + server));
+        Sql("insert into t_ptserver (ptid, serverid, starttime, urls, serverport, Interface) values (@p, @s, now(), @u, @port, @i)",
+            new MySqlParameter("@p", Setting("PlatformID")), new MySqlParameter("@s", server), new MySqlParameter("@u", "127.0.0.1:8800"),
+            new MySqlParameter("@port", 9000), new MySqlParameter("@i", "game" + server));
         Refresh();
     }
 
