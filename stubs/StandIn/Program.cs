@@ -1,5 +1,6 @@
-// Stand-in for the outside servers the site calls, all on one HttpListener at 127.0.0.1: each channel's
-// login check (/CHANNEL/login), the order APIs of VIVO, VIVONEW and JL (/CHANNEL/order), Tencent's OpenAPI get_info (/v3/user/get_info) and the game's charge server
+// Stand-in for the outside servers the site calls, all on one web server at 127.0.0.1: each channel's login
+// check (/CHANNEL/login), the order APIs of VIVO, VIVONEW and JL (/CHANNEL/order), Tencent's OpenAPI get_info
+// (/v3/user/get_info) and game-coin billing (/mpay/..., every balance 0: unpaid), and the game's charge server
 // (/.../api/exchange.php). It reads the same settings as the site (site/Web.config and settings/CHANNEL.config),
 // checks the signatures it receives and computes each answer from the request: a login token "ok-<uid>" is
 // good for that uid (OPPO: with the token secret "ok-<uid>-secret"; KuGou: a session opened at
