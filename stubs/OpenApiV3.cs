@@ -1,6 +1,6 @@
 // Stand-in for the pieces of Tencent's OpenAPI v3 C# SDK that the QQ files call (OpenApiV3, RstArray,
 // SnsSigCheck, SnsNetWork), written from those calls: real HTTP and the v3 signature
-// (base64 HMAC-SHA1 over METHOD&encoded path&encoded sorted parameters, keyed with the secret + "&").
+// (base64 HMAC-SHA1 over METHOD&encoded path&encoded sorted parameters but sig, keyed with the secret + "&").
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +40,7 @@ public class SnsSigCheck
 
     public static string Sig(string method, string urlPath, Dictionary<string, string> parameters, string secret)
     {
-        string query = string.Join("&", parameters.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
+        string query = string.Join("&", parameters.Where(p => p.Key != "sig").OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
         string source = method.ToUpper() + "&" + UrlEncode(urlPath, Encoding.UTF8) + "&" + UrlEncode(query, Encoding.UTF8);
         using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secret)))
         {

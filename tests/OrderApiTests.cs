@@ -52,7 +52,7 @@ public class OrderApiTests
     {
         Site.Use(channel);
         Site.Set("PayUrl", "http://127.0.0.1:8801/order");
-        using (Site.Listener api = new Site.Listener(path => "{\"respCode\":200,\"vivoSignature\":\"s\",\"vivoOrder\":\"o\",\"accessKey\":\"a\",\"orderNumber\":\"n\",\"status\":\"200010000\"}"))
+        using (Site.Listener api = new Site.Listener(request => "{\"respCode\":200,\"vivoSignature\":\"s\",\"vivoOrder\":\"o\",\"accessKey\":\"a\",\"orderNumber\":\"n\",\"status\":\"200010000\"}"))
         {
             Order(channel);
             Assert.Contains("60钻石", Assert.Single(api.Bodies));

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using MySql.Data.MySqlClient;
 using Server.Tools;
 using Xunit;
@@ -74,13 +77,31 @@ public class QQPayTests
         Assert.Single(Site.Credits(Paid(openid)));
     }
 
-    /// <summary>A billing service where the player has a paid balance (the stand-in's is 0).</summary>
+    /// <summary>
+    /// A billing service where the player has a paid balance (the stand-in's is 0). Like Tencent's, it refuses
+    /// a call whose sig is not the v3 signature of its other parameters, keyed with the site's SecretKey.
+    /// </summary>
     static Site.Listener Billing(int balance)
     {
         Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
         Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
-        return new Site.Listener(path => path.EndsWith("get_balance_m")
-            ? "{\"Ret\":0,\"balance\":" + balance + "}"
-            : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}");
+        return new Site.Listener(request =>
+        {
+            if (request.QueryString["sig"] != Signature(request.Url.AbsolutePath, request.QueryString))
+                return "{\"Ret\":1018,\"msg\":\"sig error\"}";
+            return request.Url.AbsolutePath.EndsWith("get_balance_m")
+                ? "{\"Ret\":0,\"balance\":" + balance + "}"
+                : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
+        });
+    }
+
+    /// <summary>Base64 HMAC-SHA1 of GET&amp;encoded path&amp;encoded sorted k=v without sig.</summary>
+    static string Signature(string path, System.Collections.Specialized.NameValueCollection parameters)
+    {
+        string query = string.Join("&", parameters.AllKeys.Where(k => k != "sig").OrderBy(k => k, StringComparer.Ordinal).Select(k => k + "=" + parameters[k]));
+        using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(Site.Setting("SecretKey") + "&")))
+        {
+            return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("GET&" + Uri.EscapeDataString(path) + "&" + Uri.EscapeDataString(query))));
+        }
     }
 }

@@ -166,13 +166,13 @@ public static class Site
         };
     }
 
-    /// <summary>A server of the test's own on 127.0.0.1:8801: answers each request by its path and keeps the request bodies.</summary>
+    /// <summary>A server of the test's own on 127.0.0.1:8801: answers each request and keeps the request bodies.</summary>
     public class Listener : IDisposable
     {
         readonly System.Net.HttpListener listener = new System.Net.HttpListener();
         public readonly List<string> Bodies = new List<string>();
 
-        public Listener(Func<string, string> answer)
+        public Listener(Func<System.Net.HttpListenerRequest, string> answer)
         {
             listener.Prefixes.Add("http://127.0.0.1:8801/");
             listener.Start();
@@ -184,7 +184,7 @@ public static class Site
                     {
                         System.Net.HttpListenerContext context = listener.GetContext();
                         lock (Bodies) Bodies.Add(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
-                        byte[] bytes = Encoding.UTF8.GetBytes(answer(context.Request.Url.AbsolutePath));
+                        byte[] bytes = Encoding.UTF8.GetBytes(answer(context.Request));
                         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                         context.Response.Close();
                     }
