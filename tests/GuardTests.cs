@@ -29,6 +29,34 @@ public class GuardTests
         Assert.Equal("u1", Login("{\"uid\":\"u1\"}", "127.0.6.1")["uid"]);
     }
 
+    /// <summary>Moves every subnet's first login back by seconds, as if they had passed.</summary>
+    static void Wait(long seconds)
+    {
+        foreach (MUTools.IPInfo info in GetUserIp.DictIpInfo.Values) info.lTime -= seconds;
+    }
+
+    [Fact]
+    public void ASubnetsCountStartsAgainAfterAMinute()
+    {
+        Site.From("127.0.8.1");
+        for (int i = 0; i < 150; i++)
+        {
+            Assert.True(GetUserIp.AllowLogin());
+            Wait(1);
+        }
+
+        Site.From("127.0.9.1");
+        for (int i = 0; i < 110; i++)
+        {
+            Assert.True(GetUserIp.AllowLogin());
+            if (i % 2 == 1) Wait(1);
+        }
+        Wait(61);
+        Assert.False(GetUserIp.AllowLogin());
+        Wait(61);
+        Assert.True(GetUserIp.AllowLogin());
+    }
+
     [Fact]
     public void PaymentNoticesComeOnlyFromListedAddresses()
     {

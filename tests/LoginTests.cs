@@ -22,10 +22,10 @@ public class LoginTests
     }
 
     /// <summary>The login data a channel SDK gives the client, for the token; each channel reads its own keys.</summary>
-    static string Sdk(string token)
+    static string Sdk(string token, string uid = "u1001")
     {
         return "{\"sid\":\"" + token + "\",\"token\":\"" + token + "\",\"ticket\":\"" + token + "\",\"openkey\":\"" + token
-            + "\",\"oauth_token_secret\":\"" + token + "-secret\",\"uid\":\"u1001\",\"openid\":\"u1001\",\"pf\":\"android\"}";
+            + "\",\"oauth_token_secret\":\"" + token + "-secret\",\"uid\":\"" + uid + "\",\"openid\":\"" + uid + "\",\"pf\":\"android\"}";
     }
 
     [Theory]
@@ -53,6 +53,16 @@ public class LoginTests
     {
         Assert.Equal("u1001", Login(channel, Sdk("ok-u1001"))["uid"]);
         Assert.Equal("-1", Login(channel, Sdk("expired-token"))["uid"]);
+        Assert.NotEqual("u1002", Login(channel, Sdk("ok-u1001", "u1002"))["uid"]);
+    }
+
+    [Fact]
+    public void YingYongHuisAllowListNamesTheUser()
+    {
+        Site.Use("YINGYONGHUI");
+        Site.Set("allow_reject", "YINGYONGHUIu1001");
+        Assert.Equal("u1001", Answer(Sdk("ok-u1001"))["uid"]);
+        Assert.Equal("-1", Answer(Sdk("ok-u1002"))["uid"]);
     }
 
     [Fact]

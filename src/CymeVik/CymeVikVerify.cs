@@ -31,7 +31,7 @@ namespace CymeVik
                 strInfo += "&auth=" + auth;
 
 
-                strInfo = HttpUtility.UrlDecode(strInfo);
+                strInfo = "gid=" + HttpUtility.UrlEncode(config.AppId) + "&session_key=" + HttpUtility.UrlEncode(sid) + "&user_id=" + HttpUtility.UrlEncode(uid) + "&auth=" + auth;
 
                 string jsonResult = Util.doPost(config.ServerUrl, strInfo);
                 if (string.IsNullOrEmpty(jsonResult)) return null;

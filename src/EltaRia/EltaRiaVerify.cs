@@ -28,6 +28,10 @@ namespace EltaRia
                 string msg = VerifyToken(sid);
                 Hashtable hashData = (Hashtable)MUJson.jsonDecode(msg);
                 byte[] returnData = null;
+                if (Convert.ToString(hashData["u"]) != uid)
+                {
+                    return VerifySIDManager.GetServerReturnData1("-1");
+                }
                 if (hashData.Contains("r"))
                 {
                     if (int.Parse(hashData["r"].ToString()) == 0)

@@ -44,7 +44,7 @@ namespace ITAPK
                 }
                 Hashtable hashRet = (Hashtable)MUJson.jsonDecode(strBackSdk);
 
-                if (hashRet[("status")].ToString().Equals("success"))
+                if (hashRet[("status")].ToString().Equals("success") && Convert.ToString(hashRet["uid"]) == uid)
                 {
                     //做黑白名单处理
                     string allowReject = configReader.AllowReject;

@@ -65,7 +65,8 @@ namespace MUTools
                     }
                     else if (lTimeNow - ipInfo.lTime > 60)
                     {
-                        if (ipInfo.nCount > 100)
+                        //封禁（nCount = 10000000）之后静默一分钟，或上一分钟不超过100次：重新计数
+                        if (ipInfo.nCount > 100 && ipInfo.nCount <= 10000000)
                         {
                             ipInfo.lTime = lTimeNow;
                             ipInfo.nCount = 10000000;
@@ -73,6 +74,8 @@ namespace MUTools
                         }
                         else
                         {
+                            ipInfo.lTime = lTimeNow;
+                            ipInfo.nCount = 1;
                             return true;
                         }
 

@@ -31,13 +31,6 @@ namespace YingYongHui
                 Config.ReadConfig readConfig = new Config.ReadConfig();
                 string allowReject = readConfig.AllowReject;
 
-                bool isAllow = VerifySIDManager.CheckAllowReject(readConfig.PlatformName + sid, allowReject);
-                if (!isAllow)
-                {
-                    //超限制
-                    return VerifySIDManager.GetServerReturnData1("-1");
-                }
-
                 string buff = "app_id=" + readConfig.AppId;
                 buff += "&ticket=" + sid;
                 buff += "&app_key=" + readConfig.AppKey;
@@ -69,6 +62,13 @@ namespace YingYongHui
                 }
 
                 Hashtable subTable = (Hashtable)(MUJson.jsonDecode(rspTable["data"].ToString()));
+                bool isAllow = VerifySIDManager.CheckAllowReject(readConfig.PlatformName + subTable["user_id"], allowReject);
+                if (!isAllow)
+                {
+                    //超限制
+                    return VerifySIDManager.GetServerReturnData1("-1");
+                }
+
                 retResult = VerifySIDManager.GetServerReturnData1(subTable["user_id"].ToString());
 
                 return retResult;

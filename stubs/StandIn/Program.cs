@@ -61,7 +61,7 @@ static class StandIn
                 return Uid(r["access_token"]) != null ? Json(new { userID = Uid(r["access_token"]), userValidStatus = 1 }) : Json(new { error = "invalid access_token" });
             case "/itapk/login":
                 bool itapk = r["appid"] == s["GameId"] && r["sign"] == Md5("appid=" + r["appid"] + "&sessionid=" + r["sessionid"]) && Uid(r["sessionid"]) != null;
-                return Json(new { status = itapk ? "success" : "fail" });
+                return itapk ? Json(new { status = "success", uid = Uid(r["sessionid"]) }) : Json(new { status = "fail" });
             case "/kugou/session": return KuGouSession(r);
             case "/kugou/login": return KuGou(r, s);
             case "/lianxiang/login":
