@@ -32,7 +32,7 @@ public class ExChangeResultManager
                 {
                     for (int i = 0; i < arrLimit.Length; i++)
                     {
-                        dictLimitIp.Add(arrLimit[i], 1);
+                        dictLimitIp[arrLimit[i]] = 1;
                     }
                 }
             }
@@ -45,32 +45,40 @@ public class ExChangeResultManager
         return false;
     }
 
-    public static String VerifyOrder_del(string[] arrProcVal)
-    {      
-        if (QueryIfOrderOver(arrProcVal[0],arrProcVal[3]) == 0)
-        {
-            string strNewOrder = GetNewOrderId(arrProcVal[5], arrProcVal[2], Convert.ToInt32(arrProcVal[1]));
-            if (strNewOrder == "-1")
-                return "1506";  //order error
-            arrProcVal[0] = strNewOrder;
-        }
-        #region 充值服务器数据
-        string strRetSaveChongZhiSever = SaveResultChargeServerToDB(arrProcVal[0], arrProcVal[3],"TO_CHARGE_SERVER", arrProcVal[5]);
-        if ("0" != strRetSaveChongZhiSever)
-            return "1506";
-        #endregion
+    /// <summary>
+    /// 同一时刻只处理一笔充值，避免同一订单的两次通知都通过状态检查而重复充值
+    /// </summary>
+    private static object VerifyOrderMutex = new object();
 
-        #region 告诉充值服务器充值结果
-        string strRetChargeSever = PostResultToChargeServer(arrProcVal[2], arrProcVal[0], arrProcVal[3],arrProcVal[5], arrProcVal[1]);
-        LogManager.WriteLog(LogTypes.Pay, "充值服务器结果：" + strRetChargeSever);
-        if ("success" != strRetChargeSever)
+    public static String VerifyOrder_del(string[] arrProcVal)
+    {
+        lock (VerifyOrderMutex)
         {
-            SaveResultStateToDB(arrProcVal[0], strRetChargeSever);
-            return "1506";
+            if (QueryIfOrderOver(arrProcVal[0],arrProcVal[3]) == 0)
+            {
+                string strNewOrder = GetNewOrderId(arrProcVal[5], arrProcVal[2], Convert.ToInt32(arrProcVal[1]));
+                if (strNewOrder == "-1")
+                    return "1506";  //order error
+                arrProcVal[0] = strNewOrder;
+            }
+            #region 充值服务器数据
+            string strRetSaveChongZhiSever = SaveResultChargeServerToDB(arrProcVal[0], arrProcVal[3],"TO_CHARGE_SERVER", arrProcVal[5]);
+            if ("0" != strRetSaveChongZhiSever)
+                return "1506";
+            #endregion
+
+            #region 告诉充值服务器充值结果
+            string strRetChargeSever = PostResultToChargeServer(arrProcVal[2], arrProcVal[0], arrProcVal[3],arrProcVal[5], arrProcVal[1]);
+            LogManager.WriteLog(LogTypes.Pay, "充值服务器结果：" + strRetChargeSever);
+            if ("success" != strRetChargeSever)
+            {
+                SaveResultStateToDB(arrProcVal[0], strRetChargeSever);
+                return "1506";
+            }
+            #endregion
+            //验证签名底层充值完成
+            return SaveResultStateToDB(arrProcVal[0],"TRADE_SUCCESS");
         }
-        #endregion
-        //验证签名底层充值完成
-        return SaveResultStateToDB(arrProcVal[0],"TRADE_SUCCESS");
     }
 
     /// <summary>
@@ -80,59 +88,62 @@ public class ExChangeResultManager
     /// <returns></returns>
     public static string VerifyOrder(MUTools.PayInfo payinfo)
     {
-        #region 验证充值数据
-        double d = 0;
-        Double.TryParse(payinfo.Price, out d);
-        if (d <= 0)//充值金额为0
-            return "1506";//数据错误
+        lock (VerifyOrderMutex)
+        {
+            #region 验证充值数据
+            double d = 0;
+            Double.TryParse(payinfo.Price, out d);
+            if (d <= 0)//充值金额为0
+                return "1506";//数据错误
 
-        int nRetQueryIfOver = QueryIfOrderOver(payinfo.TmOrderId,payinfo.DiSanFangOrderId);
-        switch (nRetQueryIfOver)
-        {
-            case 1:
-                return "0";//返回成功
-            case -2:
-                return "1506";  //数据错误
-            case 0:
-                {
-                    payinfo.Uid = GetOrderManager.UserId(payinfo.TmOrderId);
-                    if (string.IsNullOrEmpty(payinfo.Uid))
+            int nRetQueryIfOver = QueryIfOrderOver(payinfo.TmOrderId,payinfo.DiSanFangOrderId);
+            switch (nRetQueryIfOver)
+            {
+                case 1:
+                    return "0";//返回成功
+                case -2:
+                    return "1506";  //数据错误
+                case 0:
                     {
-                        return "1506";//数据错误
+                        payinfo.Uid = GetOrderManager.UserId(payinfo.TmOrderId);
+                        if (string.IsNullOrEmpty(payinfo.Uid))
+                        {
+                            return "1506";//数据错误
+                        }
+                        string strNewOrder = GetNewOrderId(payinfo.Price, payinfo.Uid, Convert.ToInt32(payinfo.ServerId));
+                        if (strNewOrder == "-1")
+                        {
+                            return "1506";  //数据错误
+                        }
+                        payinfo.TmOrderId = strNewOrder;
                     }
-                    string strNewOrder = GetNewOrderId(payinfo.Price, payinfo.Uid, Convert.ToInt32(payinfo.ServerId));
-                    if (strNewOrder == "-1")
-                    {
-                        return "1506";  //数据错误
-                    }
-                    payinfo.TmOrderId = strNewOrder;
-                }
-                break;
-            default:
-                break;
-        }
-        #endregion
-        if (string.IsNullOrEmpty(payinfo.Uid))
-        {
-            payinfo.Uid = GetOrderManager.UserId(payinfo.TmOrderId);
-        }
-        #region 充值服务器数据
-        string strRetSaveChongZhiSever = SaveResultChargeServerToDB(payinfo.TmOrderId, payinfo.DiSanFangOrderId, "TO_CHARGE_SERVER", payinfo.Price);
-        if ("0" != strRetSaveChongZhiSever)
-            return "1506";
-        #endregion
+                    break;
+                default:
+                    break;
+            }
+            #endregion
+            if (string.IsNullOrEmpty(payinfo.Uid))
+            {
+                payinfo.Uid = GetOrderManager.UserId(payinfo.TmOrderId);
+            }
+            #region 充值服务器数据
+            string strRetSaveChongZhiSever = SaveResultChargeServerToDB(payinfo.TmOrderId, payinfo.DiSanFangOrderId, "TO_CHARGE_SERVER", payinfo.Price);
+            if ("0" != strRetSaveChongZhiSever)
+                return "1506";
+            #endregion
 
-        #region 告诉充值服务器充值结果
-        string strRetChargeSever = PostResultToChargeServer(payinfo.Uid, payinfo.TmOrderId, payinfo.DiSanFangOrderId, payinfo.Price, payinfo.ServerId);
-        LogManager.WriteLog(LogTypes.Pay, "充值服务器结果：" + strRetChargeSever);
-        if ("success" != strRetChargeSever)
-        {
-            SaveResultStateToDB(payinfo.TmOrderId, strRetChargeSever);
-            return "1506";
+            #region 告诉充值服务器充值结果
+            string strRetChargeSever = PostResultToChargeServer(payinfo.Uid, payinfo.TmOrderId, payinfo.DiSanFangOrderId, payinfo.Price, payinfo.ServerId);
+            LogManager.WriteLog(LogTypes.Pay, "充值服务器结果：" + strRetChargeSever);
+            if ("success" != strRetChargeSever)
+            {
+                SaveResultStateToDB(payinfo.TmOrderId, strRetChargeSever);
+                return "1506";
+            }
+            #endregion
+            //验证签名底层充值完成
+            return SaveResultStateToDB(payinfo.TmOrderId, "TRADE_SUCCESS");
         }
-        #endregion
-        //验证签名底层充值完成
-        return SaveResultStateToDB(payinfo.TmOrderId, "TRADE_SUCCESS");
     }
 
     /// <summary>

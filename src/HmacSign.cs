@@ -13,8 +13,11 @@ public class HmacSign
         byte[] KeyBytes = Encoding.UTF8.GetBytes(key);
         byte[] ContentBytes = Encoding.UTF8.GetBytes(content);
 
-        HMACMD5 hmacMd5 = new HMACMD5(KeyBytes);
-        byte[] HashValue = hmacMd5.ComputeHash(ContentBytes);
+        byte[] HashValue;
+        using (HMACMD5 hmacMd5 = new HMACMD5(KeyBytes))
+        {
+            HashValue = hmacMd5.ComputeHash(ContentBytes);
+        }
 
         string buf = "";
         for (int i = 0; i < HashValue.Length; i++)
@@ -28,11 +31,13 @@ public class HmacSign
 
     public static string MakeHmacSha1Sig(string content, string key)
     {
-        HMAC hmac = HMAC.Create();
+        byte[] hashVal;
+        using (HMAC hmac = HMAC.Create())
+        {
+            hmac.Key = Encoding.UTF8.GetBytes(key);
 
-        hmac.Key = Encoding.UTF8.GetBytes(key);
-
-        byte[] hashVal = hmac.ComputeHash(Encoding.UTF8.GetBytes(content));
+            hashVal = hmac.ComputeHash(Encoding.UTF8.GetBytes(content));
+        }
 
         string result = Convert.ToBase64String(hashVal);
 

@@ -34,6 +34,14 @@ public class ExchangeTests
     }
 
     [Fact]
+    public void TwoNoticesAtOnceCreditOnce()
+    {
+        string order = Site.NewOrder("MUu204", "6", 1001);
+        System.Threading.Tasks.Parallel.For(0, 2, i => ExChangeResultManager.VerifyOrder(Paid(order, "P-" + order)));
+        Assert.Single(Site.Credits(order));
+    }
+
+    [Fact]
     public void ASecondPaymentOnAFinishedOrderGetsANewOrder()
     {
         string order = Site.NewOrder("MUu201", "6", 1001);

@@ -35,4 +35,12 @@ public class OrderTests
         byte[] answer = Site.Call(new GetOrderHandler(), body: Site.OrderRequest(user, money, 1001, key));
         Assert.Equal("-2", Encoding.UTF8.GetString(answer));
     }
+
+    [Fact]
+    public void AGameKeyOfNoneLetsNoUnsignedRequestIn()
+    {
+        Site.Set("MD5Key", "none");
+        byte[] answer = Site.Call(new GetOrderHandler(), body: Site.OrderRequest("MUu100", "6", 1001, "wrong-key"));
+        Assert.Equal("-2", Encoding.UTF8.GetString(answer));
+    }
 }

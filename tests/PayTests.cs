@@ -148,4 +148,19 @@ public class PayTests
         string credit = Assert.Single(Site.Credits(order));
         Assert.StartsWith(order + " " + (channel == "PPTV" ? "PPTVU1001" : channel + "u1001") + " 1001 6 ", credit);
     }
+
+    [Fact]
+    public void VelneLorCreditsNoUnpaidTrade()
+    {
+        Site.Use("VELNELOR");
+        Site.ChargeServer(1001);
+        string order = Site.NewOrder("VELNELORu1001", "6", 1001);
+        Dictionary<string, string> n = Notice("VELNELOR", order, "P" + order, true);
+        n["trade_status"] = "0";
+        n["sign"] = Md5(n["cp_id"] + n["game_id"] + n["server_id"] + n["user_id"] + n["bill_no"] + n["price"] + n["trade_status"] + Site.Setting("SecretKey"));
+
+        Assert.Equal("failure", Post(n));
+        Assert.Equal("WAIT_BUYER_PAY", State(order));
+        Assert.Empty(Site.Credits(order));
+    }
 }

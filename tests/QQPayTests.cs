@@ -70,18 +70,46 @@ public class QQPayTests
     {
         string openid = "q" + DateTime.Now.Ticks;
         PayTests.Post(Notice(openid));
-        using (Billing(60))
+        List<string> taken = new List<string>();
+        using (Billing(65, taken))
         {
             Assert.Equal("OK", Site.Text(new BuDanHandler(), "id=" + Record(openid).Split('|')[0]));
         }
+        Assert.Equal(new[] { "60" }, taken);
         Assert.Single(Site.Credits(Paid(openid)));
+    }
+
+    [Fact]
+    public void OnlyWholeYuanAreTaken()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        List<string> taken = new List<string>();
+        using (Billing(65, taken))
+        {
+            Assert.Equal("OK", PayTests.Post(Notice(openid)));
+        }
+        Assert.Equal(new[] { "60" }, taken);
+        Assert.StartsWith(Paid(openid) + " QQ" + openid + " 1001 6 B-", Assert.Single(Site.Credits(Paid(openid))));
+    }
+
+    [Fact]
+    public void ATakingThatGetsNoAnswerIsRecorded()
+    {
+        string openid = "q" + DateTime.Now.Ticks;
+        using (Billing(60, payAnswer: "<html>busy</html>"))
+        {
+            Assert.Equal("OK", PayTests.Post(Notice(openid)));
+            Assert.StartsWith("扣除", Record(openid).Split('|')[1]);
+            Assert.Equal("failed", Site.Text(new BuDanHandler(), "id=" + Record(openid).Split('|')[0]));
+        }
+        Assert.Null(Paid(openid));
     }
 
     /// <summary>
     /// A billing service where the player has a paid balance (the stand-in's is 0). Like Tencent's, it refuses
     /// a call whose sig is not the v3 signature of its other parameters, keyed with the site's SecretKey.
     /// </summary>
-    static Site.Listener Billing(int balance)
+    static Site.Listener Billing(int balance, List<string> taken = null, string payAnswer = null)
     {
         Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
         Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
@@ -89,9 +117,10 @@ public class QQPayTests
         {
             if (request.QueryString["sig"] != Signature(request.Url.AbsolutePath, request.QueryString))
                 return "{\"Ret\":1018,\"msg\":\"sig error\"}";
-            return request.Url.AbsolutePath.EndsWith("get_balance_m")
-                ? "{\"Ret\":0,\"balance\":" + balance + "}"
-                : "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
+            if (request.Url.AbsolutePath.EndsWith("get_balance_m"))
+                return "{\"Ret\":0,\"balance\":" + balance + "}";
+            if (taken != null) taken.Add(request.QueryString["amt"]);
+            return payAnswer ?? "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
         });
     }
 

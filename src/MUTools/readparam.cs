@@ -57,7 +57,7 @@ namespace MUTools
             var dictionarys = new SortedDictionary<string, string>();
             for (var i = 0; i < nameValue.Length; i++)
             {
-                var strs = nameValue[i].Split('=');
+                var strs = nameValue[i].Split(new[] { '=' }, 2);
                 dictionarys.Add(strs[0], HttpUtility.UrlDecode(strs[1]));
             }
             return dictionarys;
@@ -91,7 +91,7 @@ namespace MUTools
             var dictionarys = new Dictionary<string, string>();
             for (var i = 0; i < nameValue.Length; i++)
             {
-                var strs = nameValue[i].Split('=');
+                var strs = nameValue[i].Split(new[] { '=' }, 2);
                 dictionarys.Add(strs[0], HttpUtility.UrlDecode(strs[1]));
             }
             return dictionarys;

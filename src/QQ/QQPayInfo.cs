@@ -124,7 +124,7 @@ namespace QQ
             Hashtable readMsg1 = (Hashtable)MUJson.jsonDecode(arrRet.Msg);
              
 
-            if (Convert.ToInt32(readMsg1["Ret"]) != 0)
+            if (readMsg1 == null || Convert.ToInt32(readMsg1["Ret"]) != 0)
             {
                 if (!loginParam.Equals("1"))
                 {
@@ -147,6 +147,7 @@ namespace QQ
                 return "OK";
             }
 
+            amt -= amt % 10; //按元充值，只扣除整十的游戏币，余数留在余额中
             appkeys.Add("amt", Convert.ToString(amt)); 
             appkeys.Add("userip", "");
             appkeys.Add("accounttype", accounttype);
@@ -168,10 +169,10 @@ namespace QQ
 
             LogManager.WriteLog(LogTypes.Pay, "扣除游戏币接口返回结果：msg=" + arrRet.Msg + "==Ret=" + arrRet.Ret);
 
-            Hashtable readMsg2 = (Hashtable)MUJson.jsonDecode(arrRet.Msg);
-            if (Convert.ToInt32(readMsg2["Ret"]) != 0)
+            Hashtable readMsg2 = arrRet.Ret != 0 ? null : (Hashtable)MUJson.jsonDecode(arrRet.Msg);
+            if (readMsg2 == null || Convert.ToInt32(readMsg2["Ret"]) != 0)
             {                
-                AddfailRecord(cSource, ip, "扣除ret:" + readMsg2["Ret"]);
+                AddfailRecord(cSource, ip, "扣除ret:" + (readMsg2 == null ? arrRet.Ret : readMsg2["Ret"]));
                 return "OK";               
             }
 

@@ -58,7 +58,7 @@ namespace QQ
             }
             //处理查询余额返回结果
             System.Collections.Hashtable objTable = (System.Collections.Hashtable)MUJson.jsonDecode(result.Msg);
-            if (Convert.ToInt32(objTable["Ret"]) != 0)
+            if (objTable == null || Convert.ToInt32(objTable["Ret"]) != 0)
             {
                 return ("rspTable[Ret])!= 0");
             }
@@ -69,7 +69,8 @@ namespace QQ
             {
                 return ("amount<10");
             }
-            
+            amount -= amount % 10; //按元补单，只扣除整十的游戏币，余数留在余额中
+
             params1.Add("amt", Convert.ToString(amount));
             params1.Add("userip", "");
             params1.Add("accounttype", accounttype);
@@ -85,7 +86,7 @@ namespace QQ
 
             LogManager.WriteLog(LogTypes.Warning, "扣除游戏币接口返回结果：msg=" + result.Msg + "==Ret=" + result.Ret + "");
             System.Collections.Hashtable objTable2 = (System.Collections.Hashtable)MUJson.jsonDecode(result.Msg);
-            if (Convert.ToInt32(objTable2["Ret"]) != 0)
+            if (objTable2 == null || Convert.ToInt32(objTable2["Ret"]) != 0)
             {
                 return ("failed");
             }

@@ -32,6 +32,12 @@ namespace VelneLor
                     return "failure";
                 }
 
+                if (!reqData["trade_status"].Equals("1"))  //0未支付；1已支付
+                {
+                    LogManager.WriteLog(LogTypes.Pay, "trade_status=" + reqData["trade_status"]);
+                    return "failure";
+                }
+
                 bool isAddMonery = AddMoney(reqData);
                 return isAddMonery ? "success" : "failure";
 

@@ -96,7 +96,7 @@ public class MD5Helper
         #region 暂时带上
         if (strMD5Key == null || "none" == strMD5Key)
         {
-            return true;
+            return false;
         }
         #endregion
 

@@ -12,14 +12,16 @@ namespace Server.Tools
         public static bool verifySignature(String transdata, String sign, string publickey)
         {
             byte[] keyBytes =Convert.FromBase64String(publickey);
-            RSACryptoServiceProvider rsa = DecodeX509PublicKey(keyBytes);
-            byte[] dataBytes = Encoding.UTF8.GetBytes(transdata);
+            using (RSACryptoServiceProvider rsa = DecodeX509PublicKey(keyBytes))
+            {
+                byte[] dataBytes = Encoding.UTF8.GetBytes(transdata);
 
-            byte[] signatureBytes = Convert.FromBase64String(sign);
+                byte[] signatureBytes = Convert.FromBase64String(sign);
 
-            bool success = rsa.VerifyData(dataBytes, "SHA1", signatureBytes);
+                bool success = rsa.VerifyData(dataBytes, "SHA1", signatureBytes);
 
-            return success;
+                return success;
+            }
         }
         
         private static int ReadASNLength(BinaryReader reader)
