@@ -167,6 +167,7 @@ public class ServerListManager
                 Server.Tools.LogManager.WriteLog(Server.Tools.LogTypes.Info, "初始化sInstance");
                 lock (sstrServerListInfo)
                 {
+                    if (null != sInstance) return sInstance;
                     sInstance = new ServerListManager();
                     string configParam = ConfigurationManager.AppSettings["DynamicServerParam"];
                     string[] strs = configParam.Split(',');
@@ -254,16 +255,17 @@ public class ServerListManager
     /// <param name="e"></param>
     private static void UpdateServerList(object source, ElapsedEventArgs e)
     {
+        // 读库失败时返回null，保留上一次的列表
         string[] strServerListInfo = FromDBUpdateServerList();
         lock (sstrServerListInfo)
         {
-            sarrServerListInfo = strServerListInfo;
+            if (null != strServerListInfo) sarrServerListInfo = strServerListInfo;
         }
         FromDBUpdateServerURL();
         string strDevServerListInfo = FromDBUpdateDevServerList();
-        lock (sstrDevServerListInfo)
+        lock (dictDevIP)
         {
-            sstrDevServerListInfo = strDevServerListInfo;
+            if (null != strDevServerListInfo) sstrDevServerListInfo = strDevServerListInfo;
         }
         FromDBUpdateDevIPList();
     }
@@ -417,7 +419,7 @@ public class ServerListManager
         // 有火爆服务器
         else
         {
-            nMinOnlineServerOrder = listRecommend[GetRandomNumber(0, listRecommend.Count - 1)];
+            nMinOnlineServerOrder = listRecommend[GetRandomNumber(0, listRecommend.Count)];
         }
 
         // 新服务器
@@ -553,7 +555,7 @@ public class ServerListManager
 
 					listNormalServer.Add(info.nServerOrder);
 
-                    if (listRecommend.Count <= nMaxRecommandNum)
+                    if (listRecommend.Count < nMaxRecommandNum)
                     {
                         if (arrDynamicServerParam != null)
                         {
@@ -628,10 +630,10 @@ public class ServerListManager
         string strSQL = "select serverid, urls, Interface from t_ptserver where ptid = @ptid";
         lock (dictServerURL)
         {
-            dictServerURL.Clear();
             try
             {
                 dr = Maticsoft.DBUtility.DbHelperMySQL.ExecuteReader(strSQL, new MySqlParameter("@ptid", strPlatID));
+                dictServerURL.Clear();
                 while (dr.Read())
                 {
                     string strURL = dr["urls"].ToString();
@@ -669,18 +671,18 @@ public class ServerListManager
         MySqlDataReader dr = null;
         lock (dictDevIP)
         {
-            dictDevIP.Clear();
             string strPlatID = ConfigurationManager.AppSettings["PlatformID"].ToString();
             string strSQL = "select devip from t_devip where ptid = @ptid";
             try
             {
                 dr = Maticsoft.DBUtility.DbHelperMySQL.ExecuteReader(strSQL, new MySqlParameter("@ptid", strPlatID));
+                dictDevIP.Clear();
                 while (dr.Read())
                 {
                     string strDevIP = dr["devip"].ToString();
                     if (String.IsNullOrEmpty(strDevIP))
                     {
-                        break;
+                        continue;
                     }
                     string[] arrDevIP = strDevIP.Split(',');
                     if (null != arrDevIP)

@@ -90,6 +90,26 @@ public class ServerListTests
     }
 
     [Fact]
+    public void ARefreshThatCannotReadTheServersKeepsTheListsItHad()
+    {
+        Server(41, 1001, 3);
+        Site.Sql("insert into t_devip (ptid, devip) values (@pt, @ips)", new MySqlParameter("@pt", Site.Setting("PlatformID")), new MySqlParameter("@ips", "127.0.0.8"));
+        string normal = List("127.0.0.1"), dev = List("127.0.0.8"), url = ServerListManager.Instance.GetServerURL(1001);
+
+        Site.Sql("rename table t_ptserver to t_ptserver_gone");
+        try
+        {
+            Assert.Equal(normal, List("127.0.0.1"));
+            Assert.Equal(dev, List("127.0.0.8"));
+            Assert.Equal(url, ServerListManager.Instance.GetServerURL(1001));
+        }
+        finally
+        {
+            Site.Sql("rename table t_ptserver_gone to t_ptserver");
+        }
+    }
+
+    [Fact]
     public void AnEmptyDatabaseGivesTheDefaultList()
     {
         Assert.Equal(ServerListManager.strDefaultServerListInfo, List("127.0.0.1"));
