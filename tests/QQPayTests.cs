@@ -102,6 +102,11 @@ public class QQPayTests
             Assert.StartsWith("扣除", Record(openid).Split('|')[1]);
             Assert.Equal("failed", Site.Text(new BuDanHandler(), "id=" + Record(openid).Split('|')[0]));
         }
+        using (Billing(60, balanceAnswer: "<html>busy</html>"))
+        {
+            Assert.Equal("OK", PayTests.Post(Notice(openid)));
+            Assert.EndsWith("|ret=", Record(openid));
+        }
         Assert.Null(Paid(openid));
     }
 
@@ -109,7 +114,7 @@ public class QQPayTests
     /// A billing service where the player has a paid balance (the stand-in's is 0). Like Tencent's, it refuses
     /// a call whose sig is not the v3 signature of its other parameters, keyed with the site's SecretKey.
     /// </summary>
-    static Site.Listener Billing(int balance, List<string> taken = null, string payAnswer = null)
+    static Site.Listener Billing(int balance, List<string> taken = null, string payAnswer = null, string balanceAnswer = null)
     {
         Site.Set("GetBalanceUrl", "http://127.0.0.1:8801/mpay/get_balance_m");
         Site.Set("PayUrl", "http://127.0.0.1:8801/mpay/pay_m");
@@ -118,7 +123,7 @@ public class QQPayTests
             if (request.QueryString["sig"] != Signature(request.Url.AbsolutePath, request.QueryString))
                 return "{\"Ret\":1018,\"msg\":\"sig error\"}";
             if (request.Url.AbsolutePath.EndsWith("get_balance_m"))
-                return "{\"Ret\":0,\"balance\":" + balance + "}";
+                return balanceAnswer ?? "{\"Ret\":0,\"balance\":" + balance + "}";
             if (taken != null) taken.Add(request.QueryString["amt"]);
             return payAnswer ?? "{\"Ret\":0,\"billno\":\"B-" + Guid.NewGuid().ToString("N") + "\"}";
         });

@@ -28,7 +28,6 @@ namespace CymeVik
                 strInfo += "&session_key=" + sid;
                 strInfo += "&user_id=" + uid;
                 string auth = MD5Hashing.HashString(strInfo + "&" + config.SecretKey).ToLower();
-                strInfo += "&auth=" + auth;
 
 
                 strInfo = "gid=" + HttpUtility.UrlEncode(config.AppId) + "&session_key=" + HttpUtility.UrlEncode(sid) + "&user_id=" + HttpUtility.UrlEncode(uid) + "&auth=" + auth;

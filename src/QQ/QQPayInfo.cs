@@ -128,7 +128,7 @@ namespace QQ
             {
                 if (!loginParam.Equals("1"))
                 {
-                    AddfailRecord(cSource, ip, "ret=" + readMsg1["Ret"]);
+                    AddfailRecord(cSource, ip, "ret=" + (readMsg1 == null ? "" : readMsg1["Ret"]));
                 }
 
                 return "OK";
@@ -169,10 +169,16 @@ namespace QQ
 
             LogManager.WriteLog(LogTypes.Pay, "扣除游戏币接口返回结果：msg=" + arrRet.Msg + "==Ret=" + arrRet.Ret);
 
-            Hashtable readMsg2 = arrRet.Ret != 0 ? null : (Hashtable)MUJson.jsonDecode(arrRet.Msg);
+            if (arrRet.Ret != 0)
+            {
+                AddfailRecord(cSource, ip, "扣除ret:" + arrRet.Ret);
+                return "OK";
+            }
+
+            Hashtable readMsg2 = (Hashtable)MUJson.jsonDecode(arrRet.Msg);
             if (readMsg2 == null || Convert.ToInt32(readMsg2["Ret"]) != 0)
             {                
-                AddfailRecord(cSource, ip, "扣除ret:" + (readMsg2 == null ? arrRet.Ret : readMsg2["Ret"]));
+                AddfailRecord(cSource, ip, "扣除ret:" + (readMsg2 == null ? "" : readMsg2["Ret"]));
                 return "OK";               
             }
 
