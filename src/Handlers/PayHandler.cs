@@ -25,7 +25,7 @@ public class PayHandler : IHttpHandler
         { "VIVO", Vivo.VivoPayInfoNew.PayVerify },
         { "VIVONEW", Vivo.VivoPayInfoNew.PayVerify },
         { "YOUKU", YouKu.YouKuPayInfo.PayVerify },
-        { "DALRAVEL", dalravel.dalravelPayInfo.PayVerify },
+        { "DALRAVEL", dalravel.DalravelPayInfo.PayVerify },
     };
 
     public bool IsReusable { get { return true; } }

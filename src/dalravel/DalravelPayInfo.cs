@@ -7,7 +7,7 @@ using Server.Tools;
 
 namespace dalravel
 {
-    public class dalravelPayInfo
+    public class DalravelPayInfo
     {
         public static string PayVerify(IDictionary<string, string> reData)
         {
