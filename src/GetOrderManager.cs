@@ -174,7 +174,7 @@ public class GetOrderManager
         }
     }
 
-    public static byte[] GetServerPostAudioChatData(string strOrderId, string strGameKey, byte[] arrClientData)
+    public static byte[] GetServerOrderData(string strOrderId, string strGameKey, byte[] arrClientData)
     {
         Config.ReadConfig objReadConfig = new Config.ReadConfig();
 

@@ -42,9 +42,9 @@ public class PpsUserVerify
              
 
             string allowReject = config.AllowReject;
-            bool allowReject1 = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
+            bool isAllow = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
 
-            if (!allowReject1) return VerifySIDManager.GetServerReturnData1("-1"); 
+            if (!isAllow) return VerifySIDManager.GetServerReturnData1("-1"); 
             return  VerifySIDManager.GetServerReturnData1(uid);
                                 
         }

@@ -34,7 +34,7 @@ public class HelperTests
     [Fact]
     public void XmlBecomesJson()
     {
-        Assert.Equal("{\"IdentityInfo\":{\"AccountID\":\"7\"}}", XmlToJson.ToXml("<IdentityInfo><AccountID>7</AccountID></IdentityInfo>"));
+        Assert.Equal("{\"IdentityInfo\":{\"AccountID\":\"7\"}}", XmlToJson.ToJson("<IdentityInfo><AccountID>7</AccountID></IdentityInfo>"));
     }
 
     [Fact]

@@ -62,7 +62,7 @@ namespace AnZhi
                 if (int.Parse(isSuccess)==1)
                 {
                     string result=rspTable["msg"].ToString();
-                    result = Base64.DecodeBase64_(result);
+                    result = Base64.DecodeBase64(result);
 
                     Hashtable _temp=(Hashtable)(MUJson.jsonDecode(result.Replace("'","\"")));
                     string uid= _temp["uid"].ToString();

@@ -53,7 +53,7 @@ namespace BD
                     return VerifySIDManager.GetServerReturnData1("-1");
                 }
 
-                Hashtable rsUser = (Hashtable)MUJson.jsonDecode(Base64.DecodeBase64_(Content));
+                Hashtable rsUser = (Hashtable)MUJson.jsonDecode(Base64.DecodeBase64(Content));
                 if (rsUser == null)
                 {
                     LogManager.WriteLog(LogTypes.SidInfo, "rsUser == null");

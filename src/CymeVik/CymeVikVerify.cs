@@ -59,8 +59,8 @@ namespace CymeVik
                     {
 
                         string allowReject = config.AllowReject;
-                        bool allowReject1 = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
-                        if (!allowReject1) return VerifySIDManager.GetServerReturnData1("-1");
+                        bool isAllow = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
+                        if (!isAllow) return VerifySIDManager.GetServerReturnData1("-1");
                         returnData = VerifySIDManager.GetServerReturnData1(uid);
 
                     }

@@ -58,12 +58,12 @@ namespace ElmeVan
         {
             Config.ReadConfig config = new Config.ReadConfig();
             string tmOrder = requstInfo["doid"];
-            string bs70ServerId = Convert.ToString(int.Parse(tmOrder.Substring(tmOrder.Length - 5, 5)));
+            string serverId = Convert.ToString(int.Parse(tmOrder.Substring(tmOrder.Length - 5, 5)));
             MUTools.PayInfo tmPayInfo = new MUTools.PayInfo()
             {
                 DiSanFangOrderId = requstInfo["oid"],
                 Price = requstInfo["money"],
-                ServerId = bs70ServerId,
+                ServerId = serverId,
                 TmOrderId = tmOrder,
                 Uid = config.PlatformName + requstInfo["uid"]
             };

@@ -12,7 +12,7 @@ public class GetOrderHandler : IHttpHandler
     {
         byte[] body = context.Request.BinaryRead(context.Request.ContentLength);
         string orderId = GetOrderManager.GetOrder(body, new Config.ReadConfig().PlatformName, MUTools.GetUserIp.GetRealIp());
-        byte[] data = orderId == "-2" ? null : GetOrderManager.GetServerPostAudioChatData(orderId, ConfigurationManager.AppSettings["MD5Key"], body);
+        byte[] data = orderId == "-2" ? null : GetOrderManager.GetServerOrderData(orderId, ConfigurationManager.AppSettings["MD5Key"], body);
         if (data == null)
         {
             context.Response.Write("-2");

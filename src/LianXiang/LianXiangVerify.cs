@@ -31,7 +31,7 @@ namespace LianXiang
                 if (string.IsNullOrEmpty(str))
                 { return null; }
 
-                Hashtable htMsg = (Hashtable)MUJson.jsonDecode(MUTools.XmlToJson.ToXml(str));
+                Hashtable htMsg = (Hashtable)MUJson.jsonDecode(MUTools.XmlToJson.ToJson(str));
 
                 if (htMsg["IdentityInfo"] == null)
                 {

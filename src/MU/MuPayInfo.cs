@@ -141,25 +141,25 @@ namespace MU
         /// <returns></returns>
         private static string[] SortString(string[] list, bool asc)
         {
-            var num = 1;
-            var flag = false;
+            var pass = 1;
+            var sorted = false;
             var length = list.Length;
-            while (num < length && !flag)
+            while (pass < length && !sorted)
             {
-                flag = true;
-                for (var index = 0; index < length - num; index++)
+                sorted = true;
+                for (var index = 0; index < length - pass; index++)
                 {
-                    var num3 = list[index].CompareTo(list[index + 1]);
-                    if ((!asc || num3 <= 0) && (asc || num3 >= 0))
+                    var order = list[index].CompareTo(list[index + 1]);
+                    if ((!asc || order <= 0) && (asc || order >= 0))
                     {
                         continue;
                     }
-                    flag = false;
-                    var str = list[index];
+                    sorted = false;
+                    var swap = list[index];
                     list[index] = list[index + 1];
-                    list[index + 1] = str;
+                    list[index + 1] = swap;
                 }
-                num++;
+                pass++;
             }
             return list;
         }

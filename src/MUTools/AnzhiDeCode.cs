@@ -59,8 +59,8 @@ namespace MUTools
             try 
             {
                 byte[] bytes = Convert.FromBase64String(source);
-                byte[] buffer2 = transform.TransformFinalBlock(bytes, 0, bytes.Length);
-                res = Encoding.UTF8.GetString(buffer2);
+                byte[] decrypted = transform.TransformFinalBlock(bytes, 0, bytes.Length);
+                res = Encoding.UTF8.GetString(decrypted);
                 return res;
             } 
             catch (Exception)

@@ -5,7 +5,7 @@ namespace MUTools
 {
 	public static class XmlToJson
 	{
-		public static string ToXml(string xmlStr)
+		public static string ToJson(string xmlStr)
 		{
 			XmlDocument xmlDoc = new XmlDocument();
 

@@ -79,15 +79,15 @@ namespace OPPO
 
 
                 /*取得参数，获取OPPO用户ID*/
-                Hashtable brireser = (Hashtable)readMsg1["BriefUser"];
+                Hashtable briefUser = (Hashtable)readMsg1["BriefUser"];
 
 
 
-                string oppo_user_id = brireser["id"].ToString();
+                string oppo_user_id = briefUser["id"].ToString();
 
                 string allowReject = config.AllowReject;
-                bool allowReject1 = VerifySIDManager.CheckAllowReject(config.PlatformName + oppo_user_id, allowReject);
-                if (!allowReject1) return VerifySIDManager.GetServerReturnData1("-1");
+                bool isAllow = VerifySIDManager.CheckAllowReject(config.PlatformName + oppo_user_id, allowReject);
+                if (!isAllow) return VerifySIDManager.GetServerReturnData1("-1");
 
 
                 byte[] returnData = VerifySIDManager.GetServerReturnData1(oppo_user_id);

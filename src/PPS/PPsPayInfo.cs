@@ -30,8 +30,8 @@ namespace PPS
                     LogManager.WriteLog(LogTypes.Pay, "reqData==null");
                     return string.Format("\"result\":{0},\"message\":\"{1}\"", "-2", "充值数据非法");
                 }
-                ReadPayConfig secretKey = new ReadPayConfig();
-                string key = secretKey.SecretKey;
+                ReadPayConfig payConfig = new ReadPayConfig();
+                string key = payConfig.SecretKey;
 
                 if (!ValidSign(reqData, key))
                 {

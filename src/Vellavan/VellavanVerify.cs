@@ -27,9 +27,9 @@ namespace Vellavan
 
 
                 string allowReject = config.AllowReject;
-                bool allowReject1 = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
+                bool isAllow = VerifySIDManager.CheckAllowReject(config.PlatformName + uid, allowReject);
 
-                if (!allowReject1) return VerifySIDManager.GetServerReturnData1("-1");
+                if (!isAllow) return VerifySIDManager.GetServerReturnData1("-1");
 
                 string dataInof = uid + "|" + sid + "|" + config.AppKey;
                 string sign = MD5Hashing.HashString(dataInof).ToLower();

@@ -78,12 +78,12 @@ namespace VelvaRia
         private static bool AddMoney(IDictionary<string, string> requstInfo)
         {
             string tmOrder = requstInfo["tmskOrderNo"];
-            string bs70ServerId = Convert.ToString(int.Parse(tmOrder.Substring(tmOrder.Length - 5, 5)));
+            string serverId = Convert.ToString(int.Parse(tmOrder.Substring(tmOrder.Length - 5, 5)));
             MUTools.PayInfo tmPayInfo = new MUTools.PayInfo()
             {
                 DiSanFangOrderId = requstInfo["orderNo"],
                 Price = requstInfo["money"],
-                ServerId = bs70ServerId,
+                ServerId = serverId,
                 TmOrderId = tmOrder,
                 Uid = config.PlatformName + requstInfo["guid"]
             };
@@ -103,13 +103,13 @@ namespace VelvaRia
         /// <returns>验证结果</returns>
         private static bool VerifyRasData(IDictionary<string, string> reqData,string key)
         {
-            SortedDictionary<string, string> sdSProzaStringekagwId = new SortedDictionary<string, string>();
+            SortedDictionary<string, string> sortedData = new SortedDictionary<string, string>();
 
             foreach (KeyValuePair<string, string> item in reqData)
             {
-                sdSProzaStringekagwId.Add(item.Key, item.Value);
+                sortedData.Add(item.Key, item.Value);
             }
-            Dictionary<string, string> dictNew = MUTools.Sort.FilterPara(sdSProzaStringekagwId, "sign", "otherParma");
+            Dictionary<string, string> dictNew = MUTools.Sort.FilterPara(sortedData, "sign", "otherParma");
             StringBuilder sbNew = new StringBuilder();
 		    foreach (KeyValuePair<string, string> dictItem in dictNew)
             {

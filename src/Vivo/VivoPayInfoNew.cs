@@ -29,9 +29,9 @@ namespace Vivo
                     LogManager.WriteLog(LogTypes.Pay, "返回错误代码:" + returncode);
                     return "401";
                 }
-                var secretKey = new Config.ReadPayConfig();
+                var payConfig = new Config.ReadPayConfig();
 
-                var key = secretKey.SecretKey;
+                var key = payConfig.SecretKey;
                 if (!VerifyRasData(reqData, key))
                 {
                     LogManager.WriteLog(LogTypes.Pay, "充值验证失败");
@@ -89,11 +89,11 @@ namespace Vivo
                 treeMap.Add(item.Key, item.Value);
             }
             //去掉signature 与 signMethod后重新组合待签名字符串 
-            var treeMap1 = MUTools.Sort.FilterPara(treeMap, "signature", "signMethod");
+            var filtered = MUTools.Sort.FilterPara(treeMap, "signature", "signMethod");
 
-            var treeMap2 = MUTools.Sort.ConCatStr(treeMap1);
+            var baseString = MUTools.Sort.ConCatStr(filtered);
 
-            var waitStr = treeMap2 + "&" + MD5Hashing.HashString(key).ToLower();
+            var waitStr = baseString + "&" + MD5Hashing.HashString(key).ToLower();
             waitStr = MD5Hashing.HashString(waitStr);
             return reqData["signature"].ToLower().Equals(waitStr);
         }

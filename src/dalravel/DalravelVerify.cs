@@ -54,8 +54,8 @@ namespace dalravel
 
                 String returnUid = resultArr[0];
                 string allowReject = config.AllowReject;
-                bool allowReject1 = VerifySIDManager.CheckAllowReject(config.PlatformName + returnUid, allowReject);
-                return allowReject1 ? VerifySIDManager.GetServerReturnData1(returnUid) : VerifySIDManager.GetServerReturnData1("-1");
+                bool isAllow = VerifySIDManager.CheckAllowReject(config.PlatformName + returnUid, allowReject);
+                return isAllow ? VerifySIDManager.GetServerReturnData1(returnUid) : VerifySIDManager.GetServerReturnData1("-1");
             }
             catch (Exception ex)
             {

@@ -10,7 +10,7 @@ namespace Server.Tools
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(source));
         }
 
-        public static string DecodeBase64_(string result)
+        public static string DecodeBase64(string result)
         {
             return Encoding.UTF8.GetString(Convert.FromBase64String(result));
         }
