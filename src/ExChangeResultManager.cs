@@ -208,8 +208,7 @@ public class ExChangeResultManager
     public static string PostResultToChargeServer(string strUID, string strOrder, string strPlatOrder, string strMoney, string strServerID)
     {
         //处理热充服务器
-        int index = -1;
-        index = strOrder.IndexOf('-');
+        int index = strOrder.IndexOf('-');
         strServerID = index >= 0 ? "-2" : strServerID;
 
         string strHttpServer = ServerListManager.Instance.GetServerURL(int.Parse(strServerID));

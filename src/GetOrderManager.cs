@@ -110,8 +110,7 @@ public class GetOrderManager
 
         Config.ReadConfig objReadConfig = new Config.ReadConfig();
         // 组合OrderId
-        string strDateTimeformat;
-        strDateTimeformat = DateTime.Now.ToString("yyMMddHHmmssfff");
+        string strDateTimeformat = DateTime.Now.ToString("yyMMddHHmmssfff");
         string strOrderId = string.Format("{0}{1}{2}{3:0000}{4:00000}", objReadConfig.PlatformName, strDateTimeformat,
             GetUniqueNumber(1000, 7999), getOrderData.strMoney, getOrderData.nServerID);
         // 订单存储到本地数据库
@@ -170,7 +169,7 @@ public class GetOrderManager
         }
         else
         {
-            return ("");
+            return "";
         }
     }
 

@@ -39,8 +39,6 @@ public class HmacSign
             hashVal = hmac.ComputeHash(Encoding.UTF8.GetBytes(content));
         }
 
-        string result = Convert.ToBase64String(hashVal);
-
-        return result;
+        return Convert.ToBase64String(hashVal);
     }
 }

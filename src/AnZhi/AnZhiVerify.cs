@@ -49,7 +49,7 @@ namespace AnZhi
                 
                 recvBuff=recvBuff.Replace("'","\"");
 
-                Hashtable rspTable = (Hashtable)(MUJson.jsonDecode(recvBuff));
+                Hashtable rspTable = (Hashtable)MUJson.jsonDecode(recvBuff);
                 if (rspTable == null)
                 {
                     LogManager.WriteLog(LogTypes.SidInfo, "调用sidInfo接口失败rspTable == null");
@@ -64,7 +64,7 @@ namespace AnZhi
                     string result=rspTable["msg"].ToString();
                     result = Base64.DecodeBase64(result);
 
-                    Hashtable _temp=(Hashtable)(MUJson.jsonDecode(result.Replace("'","\"")));
+                    Hashtable _temp=(Hashtable)MUJson.jsonDecode(result.Replace("'","\""));
                     string uid= _temp["uid"].ToString();
                     
                     string allowReject = readConfig.AllowReject;

@@ -31,7 +31,7 @@ namespace CymeVik
                 }
 
                 bool bRet = AddMoney(reqData);
-                return bRet == true ? "OK" : "ERR_500";
+                return bRet ? "OK" : "ERR_500";
             }
             catch (Exception ex)
             {
@@ -55,8 +55,7 @@ namespace CymeVik
                 Uid = readConfig.PlatformName + requstInfo["uid"]
             };
             string msg = ExChangeResultManager.VerifyOrder(payInfo);
-            const string isOk = "0";
-            if (isOk == msg)
+            if ("0" == msg)
             {
                 return true;
             }

@@ -67,7 +67,7 @@ namespace ElleLin
         {
             var config2 = new Config.ReadConfig();
             string tmOrderId = requstInfo["extern"];
-            var serverId = Convert.ToString(Int32.Parse((tmOrderId.Substring((tmOrderId.Length - 5), 5))));
+            var serverId = Convert.ToString(Int32.Parse(tmOrderId.Substring(tmOrderId.Length - 5, 5)));
             //充值流程
             var tmPayInfo = new PayInfo
                 {

@@ -52,14 +52,12 @@ namespace EltaRia
                     }
                     else
                     {
-                        returnData = VerifySIDManager.GetServerReturnData1("-1");
-                        return returnData;
+                        return VerifySIDManager.GetServerReturnData1("-1");
                     }
                 }
                 else
                 {
-                    returnData = VerifySIDManager.GetServerReturnData1(uid);
-                    return returnData;
+                    return VerifySIDManager.GetServerReturnData1(uid);
                 }
             }
             catch (Exception ex)
@@ -86,16 +84,14 @@ namespace EltaRia
             int intMac = (int)ts.TotalSeconds;
 
             // 待签名字符串
-            string normalized = "";
-            normalized = (Convert.ToString(intMac)) + "\n" + nonce + "\n" + "POST\n" + "/account/verify.do\n" + "id.gionee.com\n" + "443" + "\n" + "\n";
+            string normalized = Convert.ToString(intMac) + "\n" + nonce + "\n" + "POST\n" + "/account/verify.do\n" + "id.gionee.com\n" + "443" + "\n" + "\n";
             // 计算签名
             string mac = HmacSign.MakeHmacSha1Sig(normalized, appsecret);
             // Authorization
             string authorization = "MAC id=\"" + appkey + "\"" + ",ts=\"" + intMac + "\"" + ",nonce=\"" + nonce + "\"" + ",mac=\"" + mac + "\"";
             IDictionary<string, string> headers = new Dictionary<string, string>();
             headers.Add("Authorization", authorization);
-            string r = Utils.PostByHttps(url, headers, token);
-            return r;
+            return Utils.PostByHttps(url, headers, token);
         }
     }
 

@@ -22,7 +22,7 @@ namespace HuaWei
                 #region 请求参数
                 Hashtable ht = VerifySIDManager.GetSIDInfo(arrByteData);
                 if (ht == null) return null;
-                string sid = HttpUtility.UrlEncode(ht["sid"].ToString(), Encoding.UTF8);;
+                string sid = HttpUtility.UrlEncode(ht["sid"].ToString(), Encoding.UTF8);
                 if (string.IsNullOrEmpty(sid)) return null;
                 string postData = "nsp_svc=OpenUP.User.getInfo";
                 postData += "&nsp_ts=" + Convert.ToString(DataHelper.UnixSecondsNow());

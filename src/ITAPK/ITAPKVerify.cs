@@ -44,7 +44,7 @@ namespace ITAPK
                 }
                 Hashtable hashRet = (Hashtable)MUJson.jsonDecode(strBackSdk);
 
-                if (hashRet[("status")].ToString().Equals("success") && Convert.ToString(hashRet["uid"]) == uid)
+                if (hashRet["status"].ToString().Equals("success") && Convert.ToString(hashRet["uid"]) == uid)
                 {
                     //做黑白名单处理
                     string allowReject = configReader.AllowReject;
@@ -57,8 +57,7 @@ namespace ITAPK
                 }
                 else
                 {
-                    byte[] errorRet = VerifySIDManager.GetServerReturnData1("-1");
-                    return errorRet;
+                    return VerifySIDManager.GetServerReturnData1("-1");
                 }
             }
             catch (Exception ex)

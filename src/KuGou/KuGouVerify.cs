@@ -58,8 +58,7 @@ namespace KuGou
                 if (!response1["code"].ToString().Equals("0"))
                 {
                     LogManager.WriteLog(LogTypes.SidInfo, "调用sidInfo接口失败："+response1["message"]);
-                    byte[] returnData0 = VerifySIDManager.GetServerReturnData1("-1");
-                    return returnData0;
+                    return VerifySIDManager.GetServerReturnData1("-1");
                 }
 
                 string selectAllowReject = readconf.AllowReject;//  允许适配多个平台的选项

@@ -72,7 +72,7 @@ namespace MU
         {
             var config2 = new Config.ReadConfig();
             string tmOrderId = requstInfo["app_order_id"];
-            var serverId = Convert.ToString(Int32.Parse((tmOrderId.Substring((tmOrderId.Length - 5), 5))));
+            var serverId = Convert.ToString(Int32.Parse(tmOrderId.Substring(tmOrderId.Length - 5, 5)));
 
             var uid = string.IsNullOrEmpty(requstInfo["open_uid"])
                 ? string.Empty

@@ -18,14 +18,12 @@ namespace MUTools
 
         public static string GetRealIp()
         {
-            string ip;
-            ip = System.Web.HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
-            return ip;
+            return System.Web.HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
         }
 
         public static string GetLocalIp()
         {
-            return System.Net.Dns.Resolve(System.Net.Dns.GetHostName()).AddressList[0].ToString(); ;
+            return System.Net.Dns.Resolve(System.Net.Dns.GetHostName()).AddressList[0].ToString();
         }
 
         public static bool AllowLogin()

@@ -11,9 +11,7 @@ namespace MUTools
 
 			xmlDoc.LoadXml(xmlStr);
 
-			string jsonText = JsonConvert.SerializeXmlNode(xmlDoc);
-
-			return jsonText;
+			return JsonConvert.SerializeXmlNode(xmlDoc);
 		}
 	}
 }

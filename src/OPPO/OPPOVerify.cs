@@ -72,9 +72,7 @@ namespace OPPO
                 }
                 if (readMsg1.Count > 1)// 说明验证失败
                 {
-                    byte[] arrReturn = VerifySIDManager.GetServerReturnData1("-1");
-
-                    return arrReturn;
+                    return VerifySIDManager.GetServerReturnData1("-1");
                 }
 
 
@@ -90,10 +88,7 @@ namespace OPPO
                 if (!isAllow) return VerifySIDManager.GetServerReturnData1("-1");
 
 
-                byte[] returnData = VerifySIDManager.GetServerReturnData1(oppo_user_id);
-
-
-                return returnData;
+                return VerifySIDManager.GetServerReturnData1(oppo_user_id);
             }
             catch (Exception ex)
             {

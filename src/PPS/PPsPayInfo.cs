@@ -41,10 +41,9 @@ namespace PPS
                     return string.Format("\"result\":{0},\"message\":\"{1}\"", "-1", "充值数据非法");
                 }
                 bool isSuccess = AddMoney(reqData);
-                string returnData = isSuccess
+                return isSuccess
                                         ? string.Format("\"result\":{0},\"message\":\"{1}\"", "0", "充值成功")
                                         : string.Format("\"result\":{0},\"message\":\"{1}\"", "-6", "充值数据非法");
-                return returnData;
             }
             catch (Exception ex)
             {
@@ -95,7 +94,7 @@ namespace PPS
             order_data += reqData["money"];
             order_data += reqData["time"];
             string _sign = MD5Hashing.HashString(order_data + key).ToLower();
-            return _sign.ToLower().Equals(reqData["sign"].ToLower());
+            return _sign.Equals(reqData["sign"].ToLower());
         }
     }
 }

@@ -24,10 +24,10 @@ namespace QQ
             string sessionId = Convert.ToString(ht["sessionId"]);
             string sessionType = Convert.ToString(ht["sessionType"]);
 
-            if (!(appId.Equals(config.GameId)))
+            if (!appId.Equals(config.GameId))
             {
                 LogManager.WriteLog(LogTypes.Warning, "AppId不匹配appid=" + appId + "===config.AppId=" + config.GameId);
-                return ("GameID err");
+                return "GameID err";
             }
 
             Dictionary<String, String> params1 = new Dictionary<string, string>();
@@ -54,20 +54,20 @@ namespace QQ
             RstArray result = SnsNetWork.MakeRequest(config.GetBalanceUrl, params1, cookie, "get", "http");
             if (result.Ret != 0)
             {
-                return ("getResult.Ret!= 0");
+                return "getResult.Ret!= 0";
             }
             //处理查询余额返回结果
             System.Collections.Hashtable objTable = (System.Collections.Hashtable)MUJson.jsonDecode(result.Msg);
             if (objTable == null || Convert.ToInt32(objTable["Ret"]) != 0)
             {
-                return ("rspTable[Ret])!= 0");
+                return "rspTable[Ret])!= 0";
             }
             //获得游戏币余额
             int amount = Convert.ToInt32(objTable["balance"]);
             //补单数量小于10 截止
             if (amount < 10)
             {
-                return ("amount<10");
+                return "amount<10";
             }
             amount -= amount % 10; //按元补单，只扣除整十的游戏币，余数留在余额中
 
@@ -88,7 +88,7 @@ namespace QQ
             System.Collections.Hashtable objTable2 = (System.Collections.Hashtable)MUJson.jsonDecode(result.Msg);
             if (objTable2 == null || Convert.ToInt32(objTable2["Ret"]) != 0)
             {
-                return ("failed");
+                return "failed";
             }
 
             string diSanFangOrder = objTable2["billno"].ToString();
@@ -104,7 +104,7 @@ namespace QQ
             if (!strRetSaveOrder.Equals("0"))
             {
                 LogManager.WriteLog(LogTypes.Warning, "生成订单号错误");
-                return ("failed");
+                return "failed";
             }
             //向CP服务器提交订单结果
             MUTools.PayInfo payinfoToSever = new MUTools.PayInfo();
@@ -116,10 +116,10 @@ namespace QQ
             string strRetVerify = ExChangeResultManager.VerifyOrder(payinfoToSever);
             if ("0" == strRetVerify)
             {
-                return ("OK");
+                return "OK";
             }
             LogManager.WriteLog(LogTypes.Pay, "ExChangeResultManager.VerifyOrder  error order=" + strOrder);
-            return ("failed");
+            return "failed";
         }
     }
 }

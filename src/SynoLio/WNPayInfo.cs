@@ -50,7 +50,7 @@ namespace SynoLio
                 }
 
                 bool bRet = AddMoney(reqData);
-                return bRet == true ? string.Format("\"ErrorCode\":\"{0}\",\"ErrorDesc\":\"{1}\"", "1", "成功") : string.Format("\"ErrorCode\":\"{0}\",\"ErrorDesc\":\"{1}\"", "0", "接收失败");
+                return bRet ? string.Format("\"ErrorCode\":\"{0}\",\"ErrorDesc\":\"{1}\"", "1", "成功") : string.Format("\"ErrorCode\":\"{0}\",\"ErrorDesc\":\"{1}\"", "0", "接收失败");
             }
             catch (Exception ex)
             {
@@ -74,8 +74,7 @@ namespace SynoLio
                 Uid = readConfig.PlatformName + requstInfo["Uin"]
             };
             string msg = ExChangeResultManager.VerifyOrder(payInfo);
-            const string isOk = "0";
-            if (isOk == msg)
+            if ("0" == msg)
             {
                 return true;
             }

@@ -13,7 +13,7 @@ namespace Vellavan
             {
                 if (reqData == null)
                 {
-                    LogManager.WriteLog(LogTypes.Pay, string.Format("reqData==null"));
+                    LogManager.WriteLog(LogTypes.Pay, "reqData==null");
                     return "101";
                 }
                 if (!reqData["status"].Equals("1"))  //0未支付；1已支付

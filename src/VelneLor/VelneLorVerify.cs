@@ -48,7 +48,6 @@ namespace VelneLor
 					return null;
 				}
 
-				byte[] bytesStream = null;
 				if (int.Parse(objHT1["code"].ToString()) == 1)
 				{
                     //验证封停
@@ -58,8 +57,7 @@ namespace VelneLor
 				    bool VerifyRejectUser = VerifySIDManager.CheckAllowReject(config.PlatformName + cUser, allowstrReject);
                     return VerifyRejectUser ? VerifySIDManager.GetServerReturnData1(cUser) : VerifySIDManager.GetServerReturnData1("-1"); 
 				}
-                bytesStream = VerifySIDManager.GetServerReturnData1("-1"); 
-                return bytesStream; 
+                return VerifySIDManager.GetServerReturnData1("-1"); 
             }
             catch (Exception e)
             {

@@ -115,7 +115,7 @@ namespace VelvaRia
             {
                 sbNew.Append(dictItem.Value + "|");
             }
-            sbNew = sbNew.Append(key);
+            sbNew.Append(key);
             //验签
             string strNewSign = MD5Hashing.HashString(sbNew.ToString());
             LogManager.WriteLog(LogTypes.Pay, "reqData[\"sign\"]=" + reqData["sign"]);

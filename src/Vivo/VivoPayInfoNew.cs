@@ -55,7 +55,7 @@ namespace Vivo
         {
             //获取游戏订单号                
             var tmOrderId = requstInfo["cpOrderNumber"];
-            var serverId = System.Convert.ToString(int.Parse(tmOrderId.Substring(tmOrderId.Length - 5, 5)));
+            var serverId = Convert.ToString(int.Parse(tmOrderId.Substring(tmOrderId.Length - 5, 5)));
             var configInfo = new Config.ReadConfig();
             var uid = configInfo.PlatformName + requstInfo["uid"];
             var actOrderId = requstInfo["orderNumber"];

@@ -45,14 +45,12 @@ namespace YingYongHui
 
                 LogManager.WriteLog(LogTypes.SidInfo, "[响应结果]" + recvBuff);
 
-                Hashtable rspTable = (Hashtable)(MUJson.jsonDecode(recvBuff));
+                Hashtable rspTable = (Hashtable)MUJson.jsonDecode(recvBuff);
                 if (rspTable == null)
                 {
                     LogManager.WriteLog(LogTypes.SidInfo, "调用sidInfo接口失败rspTable == null");
                     return null;
                 }
-
-                byte[] retResult = null;
 
                 int resCode = Convert.ToInt32(rspTable["status"]);
                 if (resCode != 0)
@@ -61,7 +59,7 @@ namespace YingYongHui
                     return VerifySIDManager.GetServerReturnData1("-1");
                 }
 
-                Hashtable subTable = (Hashtable)(MUJson.jsonDecode(rspTable["data"].ToString()));
+                Hashtable subTable = (Hashtable)MUJson.jsonDecode(rspTable["data"].ToString());
                 bool isAllow = VerifySIDManager.CheckAllowReject(readConfig.PlatformName + subTable["user_id"], allowReject);
                 if (!isAllow)
                 {
@@ -69,9 +67,7 @@ namespace YingYongHui
                     return VerifySIDManager.GetServerReturnData1("-1");
                 }
 
-                retResult = VerifySIDManager.GetServerReturnData1(subTable["user_id"].ToString());
-
-                return retResult;
+                return VerifySIDManager.GetServerReturnData1(subTable["user_id"].ToString());
             }
             catch (Exception ex)
             {

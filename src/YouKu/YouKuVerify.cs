@@ -56,8 +56,7 @@ namespace YouKu
                 }
                 else
                 {
-                    byte[] errorRet = VerifySIDManager.GetServerReturnData1("-1");
-                    return errorRet;
+                    return VerifySIDManager.GetServerReturnData1("-1");
                 }
             }
             catch (Exception ex)

@@ -64,7 +64,7 @@ namespace dalravel
             ReadConfig read = new ReadConfig();
 
             string OutPayNo = requstInfo["OutPayNo"];
-            string servId = Convert.ToString(Int32.Parse(OutPayNo.Substring((OutPayNo.Length - 5), 5)));
+            string servId = Convert.ToString(Int32.Parse(OutPayNo.Substring(OutPayNo.Length - 5, 5)));
             PayInfo payInfo = new PayInfo()
             {
                 DiSanFangOrderId = requstInfo["OrderNo"],

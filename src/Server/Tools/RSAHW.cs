@@ -18,9 +18,7 @@ namespace Server.Tools
 
                 byte[] signatureBytes = Convert.FromBase64String(sign);
 
-                bool success = rsa.VerifyData(dataBytes, "SHA1", signatureBytes);
-
-                return success;
+                return rsa.VerifyData(dataBytes, "SHA1", signatureBytes);
             }
         }
         
