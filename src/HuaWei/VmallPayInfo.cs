@@ -1,10 +1,3 @@
-/*
- * Handles a vendor payment notice. A non-zero result code or a failed RSA signature check rejects
- * the notice; otherwise the order is verified and credited. PayVerify runs the steps in a fixed
- * order: BaseString rebuilds the signed text from the parameters, and AddMoney derives the server
- * id and passes a PayInfo to ExChangeResultManager. Every outcome, exceptions included, ends as
- * the string "0" for success or "-1" for failure.
- */
 using System;
 using System.Collections.Generic;
 using MUTools;
@@ -24,8 +17,6 @@ namespace HuaWei
         /// <returns>处理结果，“0”表示成功。</returns>
         public static string PayVerify(IDictionary<string, string> reqData)
         {
-            // A missing key such as result, sign, requestId or orderId throws from the dictionary
-            // indexer, and the catch below turns that into "-1".
             try
             {
                 // 1. 解析请求数据
@@ -51,16 +42,12 @@ namespace HuaWei
 
                 // 3. 验证数据完整性
                 Config.ReadPayConfig config = new Config.ReadPayConfig();
-                // The signature is checked against the text rebuilt from the other parameters, so
-                // sign is read separately and verified with the configured public key.
                 string cBaseString = BaseString(reqData);
                 string sign = reqData["sign"];
                 string publicKey = config.PublicKey;
                 if (!Server.Tools.RSAHW.verifySignature(cBaseString, sign, publicKey))
                 {
                     Server.Tools.LogManager.WriteLog(Server.Tools.LogTypes.Pay, "充值验证失败：cBaseString=" + cBaseString);
-                    // A signature failure is stored against requestId and orderId before
-                    // rejecting, so each rejected notice leaves a record.
                     ExChangeResultManager.SaveResultChargeServerToDB(reqData["requestId"], reqData["orderId"], "signature fail", "0");
                     return "-1";
                 }
@@ -86,13 +73,7 @@ namespace HuaWei
         private static bool AddMoney(IDictionary<string, string> requstInfo)
         {
             String cpOrder = requstInfo["requestId"];
-            // The last five characters of requestId are taken as the server id. Parsing them to
-            // int and back drops leading zeros, so an id ending in 00012 gives "12". A requestId
-            // shorter than five characters, or with non-digits in that tail, throws and the notice
-            // is answered with "-1".
             string serverid =  Convert.ToString(int.Parse( cpOrder.Substring(cpOrder.Length-5,5)));
-            // Uid is left empty here, while the amount and both order ids are copied straight from
-            // the notice.
             PayInfo pInfo = new PayInfo
             {
                 DiSanFangOrderId = requstInfo["orderId"],
@@ -101,8 +82,6 @@ namespace HuaWei
                 TmOrderId = cpOrder,
                 Uid = "",
             };
-            // Only the exact string "0" from VerifyOrder counts as credited; any other code is
-            // logged with the order id and reported as failure.
             string error = ExChangeResultManager.VerifyOrder(pInfo);
             if ("0" == error) return true;
            
@@ -120,17 +99,12 @@ namespace HuaWei
         /// <returns>拼接好的源数据。</returns>
         private static string BaseString(IDictionary<string, string> reqData)
         {
-            // Copying into a SortedDictionary puts the parameters in key order, which the signed
-            // text depends on. Keys from an IDictionary are unique, so Add never meets a
-            // duplicate.
             SortedDictionary<string, string> sParaTemp = new SortedDictionary<string, string>();
             foreach (KeyValuePair<string, string> kvp in reqData)
             {
                 sParaTemp.Add(kvp.Key, kvp.Value);
             }
 
-            // The helper's output is exactly what verifySignature checks, so any change to key
-            // order or filtering here makes every genuine notice fail.
             Dictionary<string, string> sPara = MUTools.Sort.FilterParaIsNullOrEmpty(sParaTemp, "sign");
             return MUTools.Sort.ConCatStr(sPara);
         }

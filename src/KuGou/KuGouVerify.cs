@@ -1,10 +1,3 @@
-/*
- * Checks a player's login token with the distribution platform. The uid and time are read from the
- * request bytes, and an MD5 token is built from the configured channel id, app id and key together
- * with them. The platform's CheckToken answer then decides the reply. Replies come from
- * GetServerReturnData1, carrying the uid on success or "-1" on rejection, while null means the
- * request or the reply could not be used.
- */
 using System;
 using System.Collections;
 using System.Net.Security;
@@ -13,7 +6,6 @@ using Server.Tools;
 using System.Data.Common;
 using MySql.Data.MySqlClient;
 using MUTools;
-using KuGou;
 
 namespace KuGou
 {
@@ -44,8 +36,6 @@ namespace KuGou
 
                 para = MD5Hashing.HashString(para);
                 string response = Util.Get(readconf.ServerUrl + "?r=ValidateIsLogined/CheckToken&Token=" + para);
-                // A reply that does not decode to a JSON object either gives null, handled next,
-                // or fails the cast, which the catch turns into null.
                 Hashtable rspTable = (Hashtable)MUJson.jsonDecode(response);
                 if (rspTable == null)
                 {
@@ -53,8 +43,6 @@ namespace KuGou
                     return null;
                 }
                 Hashtable response1 = (Hashtable)rspTable["response"];
-                // A missing response object or code throws and ends in the catch, so only a code
-                // of exactly "0" lets the login continue.
                 if (!response1["code"].ToString().Equals("0"))
                 {
                     LogManager.WriteLog(LogTypes.SidInfo, "调用sidInfo接口失败："+response1["message"]);
@@ -62,8 +50,6 @@ namespace KuGou
                 }
 
                 string selectAllowReject = readconf.AllowReject;//  允许适配多个平台的选项
-                // Even with a valid token, the player is accepted only if CheckAllowReject passes
-                // for the platform name prefixed to the uid.
                 bool result = VerifySIDManager.CheckAllowReject(readconf.PlatformName + userid, selectAllowReject);
                 if (result)
                 {
@@ -76,8 +62,6 @@ namespace KuGou
             }
             catch (Exception e)
             {
-                // On any failure, the caller's IP is recorded under the channel name before null
-                // is returned.
                 VerifySIDManager.LoginIp(GetUserIp.GetRealIp(), "kugou");
                 LogManager.WriteLog(LogTypes.SidInfo, "账号：" + userid + "===IP:" + GetUserIp.GetRealIp() + "===[异常]:" + e.Message);
                 return null;

@@ -11,7 +11,6 @@ using System.Web.UI.WebControls.WebParts;
 using Config;
 using MUTools;
 using Server.Tools;
-using PPS;
 
 namespace PPS
 {
@@ -79,10 +78,10 @@ namespace PPS
             string returnCode = ExChangeResultManager.VerifyOrder(payInfo);
             if (returnCode == "0")
             {
-                return true; //3
+                return true;
             }
             LogManager.WriteLog(LogTypes.Pay, "ExChangeResultManager.VerifyOrder  error order=" + tmOrderId);
-            return false; //4
+            return false;
         }
 
         //验证签名

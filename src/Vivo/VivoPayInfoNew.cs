@@ -74,10 +74,10 @@ namespace Vivo
             var returnCode = ExChangeResultManager.VerifyOrder(payInfo);
             if (returnCode == "0")
             {
-                return true; //3
+                return true;
             }
             LogManager.WriteLog(LogTypes.Pay, "ExChangeResultManager.VerifyOrder  error order=" + tmOrderId);
-            return false; //4
+            return false;
         }
 
         private static bool VerifyRasData(IDictionary<string, string> reqData, string key)

@@ -9,7 +9,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Server.Tools;
-using YouKu;
 using MUTools;
 using Config;
 
@@ -69,10 +68,10 @@ namespace YouKu
             string returnCode = ExChangeResultManager.VerifyOrder(payInfo);
             if (returnCode == "0")
             {
-                return true; //3
+                return true;
             }
             LogManager.WriteLog(LogTypes.Pay, "ExChangeResultManager.VerifyOrder  error order=" + tmOrderId);
-            return false; //4
+            return false;
         }
 
         /// <summary>

@@ -1,7 +1,3 @@
-/*
- * Defines the order request a client sends, serialized with protobuf-net, where each field's place
- * on the wire is fixed by its ProtoMember number rather than its name.
- */
 using System;
 using ProtoBuf;
 namespace Server.Data
