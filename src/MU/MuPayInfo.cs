@@ -149,8 +149,8 @@ namespace MU
                 sorted = true;
                 for (var index = 0; index < length - pass; index++)
                 {
-                    var order = list[index].CompareTo(list[index + 1]);
-                    if ((!asc || order <= 0) && (asc || order >= 0))
+                    var comparison = list[index].CompareTo(list[index + 1]);
+                    if ((!asc || comparison <= 0) && (asc || comparison >= 0))
                     {
                         continue;
                     }
